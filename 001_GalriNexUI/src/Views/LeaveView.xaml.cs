@@ -1,0 +1,3 @@
+namespace GalriNex.UI.Views;
+
+public partial class LeaveView { public LeaveView() { InitializeComponent(); } }

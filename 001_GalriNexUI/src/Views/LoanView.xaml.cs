@@ -1,0 +1,3 @@
+namespace GalriNex.UI.Views;
+
+public partial class LoanView { public LoanView() { InitializeComponent(); } }
