@@ -15,5 +15,7 @@ public enum AuditAction
     Login = 6,
     Logout = 7,
     Export = 8,
-    Print = 9
+    Print = 9,
+    Cancel = 10,
+    BackupCreated = 11
 }

@@ -17,5 +17,6 @@ public enum DeductionType
     Advance = 8,
     Pension = 9,
     Insurance = 10,
-    Other = 11
+    Other = 11,
+    Disciplinary = 12
 }

@@ -9,5 +9,8 @@ public enum LeaveStatus
     Approved = 1,
     Rejected = 2,
     Cancelled = 3,
-    Corrected = 4
+    Corrected = 4,
+    Taken = 5,
+    ApprovedManual = 6,
+    PartiallyApproved = 7
 }

@@ -16,5 +16,6 @@ public enum LeaveType
     Study = 5,
     Unpaid = 6,
     Absence = 7,    // Absence without approval (disciplinary)
-    Other = 8
+    Other = 8,
+    Suspension = 9
 }

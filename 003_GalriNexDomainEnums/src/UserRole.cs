@@ -9,5 +9,6 @@ public enum UserRole
     PayrollManager = 1,
     HRManager = 2,
     Accountant = 3,
-    Viewer = 4
+    Viewer = 4,
+    Cashier = 5
 }

@@ -93,7 +93,7 @@ public partial class EmployeeListViewModel : ObservableObject
     private DateTime _editDateOfJoining = DateTime.Today;
 
     [ObservableProperty]
-    private EmploymentType _editEmploymentType = EmploymentType.FullTime;
+    private EmploymentType _editEmploymentType = EmploymentType.Permanent;
 
     [ObservableProperty]
     private EmploymentStatus _editEmploymentStatus = EmploymentStatus.Active;
@@ -105,7 +105,7 @@ public partial class EmployeeListViewModel : ObservableObject
     private PayFrequency _editPayFrequency = PayFrequency.Monthly;
 
     [ObservableProperty]
-    private PayRateType _editPayRateType = PayRateType.Salaried;
+    private PayRateType _editPayRateType = PayRateType.Monthly;
 
     [ObservableProperty]
     private TaxResidency _editTaxResidency = TaxResidency.Resident;
@@ -189,7 +189,7 @@ public partial class EmployeeListViewModel : ObservableObject
     public Array TaxResidencyValues => Enum.GetValues(typeof(TaxResidency));
     public Array DisabilityStatusValues => Enum.GetValues(typeof(DisabilityStatus));
     public Array AllowanceTypeValues => Enum.GetValues(typeof(AllowanceType));
-    public DeductionType[] DeductionTypeValues { get; } = new[] { DeductionType.Advance, DeductionType.Loan, DeductionType.Insurance, DeductionType.HELB, DeductionType.Sacco, DeductionType.Union, DeductionType.Disciplinary, DeductionType.Tax, DeductionType.NSSF, DeductionType.SHIF, DeductionType.HousingLevy, DeductionType.Other };
+    public DeductionType[] DeductionTypeValues { get; } = new[] { DeductionType.Advance, DeductionType.LoanRepayment, DeductionType.Insurance, DeductionType.HELB, DeductionType.SaccoContribution, DeductionType.UnionDues, DeductionType.Disciplinary, DeductionType.PAYE, DeductionType.NSSF, DeductionType.SHIF, DeductionType.HousingLevy, DeductionType.Other };
     public Array PayFrequencyValues => Enum.GetValues(typeof(PayFrequency));
     public Array PayRateTypeValues => Enum.GetValues(typeof(PayRateType));
 
@@ -296,10 +296,10 @@ public partial class EmployeeListViewModel : ObservableObject
         // do not carry into a new record.
         EditDateOfBirth = DateTime.Today.AddYears(-25);
         EditEmploymentStatus = EmploymentStatus.Active;
-        EditEmploymentType = EmploymentType.FullTime;
+        EditEmploymentType = EmploymentType.Permanent;
         EditPaymentMethod = PaymentMethod.BankTransfer;
         EditPayFrequency = PayFrequency.Monthly;
-        EditPayRateType = PayRateType.Salaried;
+        EditPayRateType = PayRateType.Monthly;
         EditTaxResidency = TaxResidency.Resident;
     }
 
@@ -348,10 +348,10 @@ public partial class EmployeeListViewModel : ObservableObject
 
         // Each pay-rate type requires only its own rate to be positive; the other rates may stay
         // zero.
-        if (EditBasicSalary <= 0 && EditPayRateType == PayRateType.Salaried)
+        if (EditBasicSalary <= 0 && EditPayRateType == PayRateType.Monthly)
             errors.Add("Basic Salary must be greater than zero.");
 
-        if (EditPayRateType == PayRateType.DailyRate && EditDailyRate <= 0)
+        if (EditPayRateType == PayRateType.Daily && EditDailyRate <= 0)
             errors.Add("Daily Rate must be greater than zero for daily-rate employees.");
 
         if (EditPayRateType == PayRateType.Hourly && EditHourlyRate <= 0)
@@ -654,7 +654,7 @@ public partial class EmployeeListViewModel : ObservableObject
             await System.IO.File.WriteAllTextAsync(dialog.FileName, csv.ToString());
 
             await _auditService.LogAsync(
-                _companyIdHolder.CurrentUserName, AuditAction.Export, "Employee",
+                _companyIdHolder.CurrentUserName, AuditAction.Export, "Employee", null,
                 description: $"Exported {Employees.Count} employees to CSV.");
 
             System.Windows.MessageBox.Show(

@@ -279,8 +279,8 @@ public partial class LeaveViewModel : ObservableObject
         if (SelectedLeave == null) return;
         await _leaveService.RejectLeaveAsync(SelectedLeave.Id, _companyIdHolder.CurrentUserName, "Rejected by admin");
 
-        // Rejections are logged with AuditAction.Edit.
-        await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Edit,
+        // Rejections are logged with AuditAction.Update.
+        await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Update,
             "LeaveRecord", SelectedLeave.Id, $"Rejected leave record ID {SelectedLeave.Id}.");
 
         await Load();
@@ -696,7 +696,7 @@ public partial class LeaveViewModel : ObservableObject
 
             // The custom format "+#;-#;0" writes +2, -2 or 0. The audit text therefore always
             // carries an explicit sign for the balance change.
-            await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Edit,
+            await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Update,
                 "LeaveRecord", leave.Id,
                 $"Corrected {leave.LeaveType} leave record #{leave.Id} for employee ID {leave.EmployeeId}. " +
                 $"Original: {leave.StartDate:dd/MM/yyyy}-{leave.EndDate:dd/MM/yyyy} ({leave.TotalDays}d), " +

@@ -209,12 +209,12 @@ namespace GalriNex.UI.ViewModels
                 => perms.FirstOrDefault(p => p.Feature == feature)?.IsAllowed ?? false;
 
             // SuperAdmin overrides all permissions
-            CanAccessPayroll = role == UserRole.SuperAdmin || HasPermission(permissions, "Payroll");
-            CanAccessLeave = role == UserRole.SuperAdmin || HasPermission(permissions, "Leave");
-            CanAccessLoans = role == UserRole.SuperAdmin || HasPermission(permissions, "Loans");
-            CanAccessSetup = role == UserRole.SuperAdmin || HasPermission(permissions, "Setup");
-            CanAccessUserManagement = role == UserRole.SuperAdmin || HasPermission(permissions, "UserManagement");
-            CanAccessBackupRestore = role == UserRole.SuperAdmin || HasPermission(permissions, "BackupRestore");
+            CanAccessPayroll = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "Payroll");
+            CanAccessLeave = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "Leave");
+            CanAccessLoans = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "Loans");
+            CanAccessSetup = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "Setup");
+            CanAccessUserManagement = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "UserManagement");
+            CanAccessBackupRestore = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "BackupRestore");
         }
 
         /// <summary>
@@ -387,7 +387,7 @@ namespace GalriNex.UI.ViewModels
             {
                 // A logout is audited only when a user is set. Shutdown follows either way, as
                 // there is no return to a sign-in screen.
-                await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.UserLogout, "AppUser", _companyIdHolder.CurrentUser.Id,
+                await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Logout, "AppUser", _companyIdHolder.CurrentUser.Id,
                     $"User '{_companyIdHolder.CurrentUser.Username}' logged out.");
             }
             System.Windows.MessageBox.Show("You will be logged out. Please restart the application.", "Logout",

@@ -39,7 +39,7 @@ public static class DbSeeder
                 PasswordHash = HashPassword("admin123"),
                 FullName = "System Administrator",
                 Email = "admin@payroll.example",
-                Role = UserRole.Admin,
+                Role = UserRole.Administrator,
                 IsActive = true,
                 CreatedBy = "System"
             };
@@ -521,10 +521,10 @@ public static class DbSeeder
 
         var defaults = new Dictionary<UserRole, string[]>
         {
-            [UserRole.Admin]           = features, // Full access to all features
+            [UserRole.Administrator]           = features, // Full access to all features
             [UserRole.HRManager]       = new[] { "Payroll", "Leave", "Loans" },
             [UserRole.Accountant]      = new[] { "Leave", "Loans" },
-            [UserRole.PayrollOfficer]  = new[] { "Payroll", "Loans" },
+            [UserRole.PayrollManager]  = new[] { "Payroll", "Loans" },
             [UserRole.Viewer]          = Array.Empty<string>(), // View only everything
         };
 

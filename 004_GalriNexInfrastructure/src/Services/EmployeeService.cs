@@ -42,7 +42,7 @@ public class EmployeeService : IEmployeeService
         if (employee != null)
         {
             employee.IsActive = false;
-            employee.EmploymentStatus = EmploymentStatus.Inactive;
+            employee.EmploymentStatus = EmploymentStatus.Terminated;
             // Termination is stamped with the current UTC time, which the payroll period query
             // compares against the period start.
             employee.DateOfTermination = DateTime.UtcNow;

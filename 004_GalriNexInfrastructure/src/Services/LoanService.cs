@@ -80,7 +80,7 @@ namespace GalriNex.Infrastructure.Services
             if (loan.OutstandingBalance <= 0)
             {
                 loan.OutstandingBalance = 0;
-                loan.Status = LoanStatus.Completed;
+                loan.Status = LoanStatus.PaidOff;
                 loan.CompletionDate = DateTime.Now;
             }
 

@@ -468,7 +468,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         // OtherAllowances.
         foreach (var allowance in employee.Allowances.Where(a => a.IsActive && a.IsRecurring))
         {
-            if (allowance.AllowanceType == AllowanceType.LeaveAllowance)
+            if (allowance.AllowanceType == AllowanceType.Leave)
             {
                 continue; // Leave allowance is handled separately below
             }
@@ -483,7 +483,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         // An auto-calculated leave allowance takes priority. The flat one below is used only when
         // none exists.
         var leaveAllowDef = employee.Allowances.FirstOrDefault(a =>
-            a.IsActive && a.AllowanceType == AllowanceType.LeaveAllowance && a.IsAutoCalculated);
+            a.IsActive && a.AllowanceType == AllowanceType.Leave && a.IsAutoCalculated);
         if (leaveAllowDef != null)
         {
             decimal approvedLeaveDaysInPeriod = 0;
@@ -536,7 +536,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         else
         {
             var leaveAllowFlat = employee.Allowances.FirstOrDefault(a =>
-                a.IsActive && a.AllowanceType == AllowanceType.LeaveAllowance && !a.IsAutoCalculated && a.IsRecurring);
+                a.IsActive && a.AllowanceType == AllowanceType.Leave && !a.IsAutoCalculated && a.IsRecurring);
             if (leaveAllowFlat != null)
             {
                 decimal approvedLeaveDaysInPeriod = 0;
@@ -629,7 +629,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         decimal calculatedPension = 0;
         // Only the first active pension deduction is used. A percentage is taken of the
         // monthly-equivalent gross, and the result is capped before pro-rating.
-        var pensionDeduction = employee.Deductions.FirstOrDefault(d => d.IsActive && d.DeductionType == DeductionType.PensionContribution);
+        var pensionDeduction = employee.Deductions.FirstOrDefault(d => d.IsActive && d.DeductionType == DeductionType.Pension);
         if (pensionDeduction != null)
         {
             calculatedPension = pensionDeduction.IsPercentage
@@ -650,7 +650,7 @@ public class PayrollCalculationService : IPayrollCalculationService
             decimal employeeAmount = 0m;
             decimal employerAmount = 0m;
 
-            if (rate.CalculationType == CustomRateCalculationType.Percentage)
+            if (rate.CalculationType == CustomRateCalculationType.PercentageOfGross)
             {
                 if (rate.EmployeeRate != 0)
                 {
@@ -722,7 +722,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         if (taxableIncome < 0) taxableIncome = 0;
 
         var isResident = employee.TaxResidency == TaxResidency.Resident;
-        var hasDisability = employee.DisabilityStatus == DisabilityStatus.Registered;
+        var hasDisability = employee.DisabilityStatus == DisabilityStatus.HasDisability;
 
         decimal disabilityExemptionAmount = 0;
         var taxableAfterExemption = taxableIncome;
@@ -775,16 +775,16 @@ public class PayrollCalculationService : IPayrollCalculationService
 
             switch (deduction.DeductionType)
             {
-                case DeductionType.SACCOContribution:
+                case DeductionType.SaccoContribution:
                     entry.SaccoDeduction += amount;
                     break;
                 case DeductionType.UnionDues:
                     entry.UnionDues += amount;
                     break;
-                case DeductionType.InsuranceContribution:
+                case DeductionType.Insurance:
                     entry.InsuranceContribution += amount;
                     break;
-                case DeductionType.SalaryAdvanceRepayment:
+                case DeductionType.Advance:
                     entry.AdvanceRepayment += amount;
                     break;
                 case DeductionType.Other:
@@ -794,7 +794,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         }
 
         // ---- Active loan repayments ----
-        foreach (var loan in employee.Loans.Where(l => l.IsActive && l.Status == LoanStatus.Disbursed))
+        foreach (var loan in employee.Loans.Where(l => l.IsActive && l.Status == LoanStatus.Active))
         {
             var loanRepayment = Math.Round(loan.MonthlyRepayment * proRateFactor, 2);
             // A repayment never takes more than the outstanding balance.
@@ -855,7 +855,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         return frequency switch
         {
             PayFrequency.Monthly => 1.0m,
-            PayFrequency.Fortnightly => 12m / 26m,
+            PayFrequency.BiWeekly => 12m / 26m,
             PayFrequency.Weekly => 12m / 52m,
             _ => 1.0m
         };
@@ -868,7 +868,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         return frequency switch
         {
             PayFrequency.Monthly => 12m,
-            PayFrequency.Fortnightly => 26m,
+            PayFrequency.BiWeekly => 26m,
             PayFrequency.Weekly => 52m,
             _ => 12m
         };

@@ -179,7 +179,7 @@ public class PayrollService : IPayrollService
             // TotalRepaid is clamped at zero, but OutstandingBalance is restored by the full
             // amount.
             if (loanToRestore.TotalRepaid < 0) loanToRestore.TotalRepaid = 0;
-            if (loanToRestore.Status == LoanStatus.Completed
+            if (loanToRestore.Status == LoanStatus.PaidOff
                 && loanToRestore.OutstandingBalance > 0)
             {
                 loanToRestore.Status = LoanStatus.Active;
@@ -275,7 +275,7 @@ public class PayrollService : IPayrollService
                     if (loan.OutstandingBalance <= 0)
                     {
                         loan.OutstandingBalance = 0;
-                        loan.Status = LoanStatus.Completed;
+                        loan.Status = LoanStatus.PaidOff;
                         loan.CompletionDate = DateTime.Now;
                     }
 
@@ -420,7 +420,7 @@ public class PayrollService : IPayrollService
             if (loan.TotalRepaid < 0) loan.TotalRepaid = 0;
 
             // If the loan had been completed by this repayment, re-open it
-            if (loan.Status == LoanStatus.Completed && loan.OutstandingBalance > 0)
+            if (loan.Status == LoanStatus.PaidOff && loan.OutstandingBalance > 0)
             {
                 loan.Status = LoanStatus.Active;
                 loan.CompletionDate = null;
@@ -763,7 +763,7 @@ public class PayrollService : IPayrollService
         return await _context.Employees
             .Where(e => e.CompanyId == companyId
                 && e.PayFrequency == payFrequency
-                && (e.PayRateType == PayRateType.Hourly || e.PayRateType == PayRateType.NDailyPaid)
+                && (e.PayRateType == PayRateType.Hourly || e.PayRateType == PayRateType.Daily)
                 && e.DateOfJoining.Date <= periodEnd.Date
                 && (e.EmploymentStatus == EmploymentStatus.Active
                     || (e.DateOfTermination != null && e.DateOfTermination!.Value.Date >= periodStart.Date)))
@@ -771,13 +771,13 @@ public class PayrollService : IPayrollService
             .ToListAsync();
     }
 
-    public async Task<(int TotalEmployees, int EnteredDays)> GetAttendanceStatusAsync(int payrollPeriodId, int companyId, DateTime periodStart, DateTime periodEnd, PayFrequency payFrequency)
+    public async Task<(int TotalCasualEmployees, int EmployeesMarkedAttended)> GetAttendanceStatusAsync(int payrollPeriodId, int companyId, DateTime periodStart, DateTime periodEnd, PayFrequency payFrequency)
     {
         // Count employees matching the period criteria
         var totalEmployees = await _context.Employees
             .CountAsync(e => e.CompanyId == companyId
                 && e.PayFrequency == payFrequency
-                && (e.PayRateType == PayRateType.Hourly || e.PayRateType == PayRateType.NDailyPaid)
+                && (e.PayRateType == PayRateType.Hourly || e.PayRateType == PayRateType.Daily)
                 && e.DateOfJoining.Date <= periodEnd.Date
                 && (e.EmploymentStatus == EmploymentStatus.Active
                     || (e.DateOfTermination != null && e.DateOfTermination!.Value.Date >= periodStart.Date)));

@@ -2,6 +2,7 @@ using System.Text;
 using Microsoft.EntityFrameworkCore;
 using GalriNex.Application.Interfaces;
 using GalriNex.Domain.Entities;
+using GalriNex.Domain.Enums;
 using GalriNex.Infrastructure.Data;
 
 namespace GalriNex.Infrastructure.Services;

@@ -167,7 +167,7 @@ public partial class ReportService : IReportService
             var deptEmps = dept.ToList();
             // Statuses other than the four counted still add to Total, so the four columns need
             // not sum to it.
-            sb.AppendLine($"{dept.Key,-25}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.Active),10}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.OnLeave),10}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.Probation),10}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.Terminated),12}{deptEmps.Count,8}");
+            sb.AppendLine($"{dept.Key,-25}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.Active),10}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.OnLeave),10}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.OnProbation),10}{deptEmps.Count(e => e.EmploymentStatus == Domain.Enums.EmploymentStatus.Terminated),12}{deptEmps.Count,8}");
         }
 
         return Encoding.UTF8.GetBytes(sb.ToString());

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using GalriNex.Application.DTOs;
 using GalriNex.Application.Interfaces;
 using GalriNex.Domain.Entities;
 using GalriNex.Domain.Enums;

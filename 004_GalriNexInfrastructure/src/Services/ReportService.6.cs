@@ -47,7 +47,7 @@ public partial class ReportService : IReportService
         {
             LeaveType.Annual, LeaveType.Sick, LeaveType.Maternity, LeaveType.Paternity,
             LeaveType.Compassionate, LeaveType.Study, LeaveType.Unpaid,
-            LeaveType.Absent, LeaveType.Other
+            LeaveType.Absence, LeaveType.Other
         };
 
         // ════════════════════════════════════════════════════════════════════

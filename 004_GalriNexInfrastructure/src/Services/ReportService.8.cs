@@ -13,7 +13,7 @@ public partial class ReportService : IReportService
     /// Builds a plain-text, UTF-8 comparison of two pay periods; variance is always period 2 minus
     /// period 1, so a rise shows as positive.
     /// </summary>
-    public async Task<byte[]?> GetPayrollVarianceReportAsync(int payrollPeriodId1, int payrollPeriodId2)
+    public async Task<byte[]> GenerateVarianceReportAsync(int payrollPeriodId1, int payrollPeriodId2)
     {
         var entries1 = await _context.PayrollEntries.Include(e => e.Employee).Include(e => e.PayrollPeriod).Include(e => e.Details).Where(e => e.PayrollPeriodId == payrollPeriodId1).ToListAsync();
         var entries2 = await _context.PayrollEntries.Include(e => e.Employee).Include(e => e.PayrollPeriod).Include(e => e.Details).Where(e => e.PayrollPeriodId == payrollPeriodId2).ToListAsync();

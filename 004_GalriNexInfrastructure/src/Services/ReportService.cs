@@ -14,62 +14,6 @@ public partial class ReportService : IReportService
         _context = context;
     }
 
-    public async Task<byte[]> GeneratePayslipAsync(int payrollEntryId)
-    {
-        var entry = await _context.PayrollEntries
-            .Include(e => e.Employee).ThenInclude(emp => emp.Department)
-            .Include(e => e.Employee).ThenInclude(emp => emp.BankBranch)
-            .Include(e => e.Details)
-            .Include(e => e.PayrollPeriod).ThenInclude(pp => pp.Company)
-            .FirstOrDefaultAsync(e => e.Id == payrollEntryId);
-
-        if (entry == null) return Array.Empty<byte>();
-
-        var sb = new StringBuilder();
-        sb.AppendLine(new string('-', 80));
-        sb.AppendLine($"{entry.PayrollPeriod.Company?.Name}");
-        sb.AppendLine($"PAYSLIP - {entry.PayrollPeriod.PeriodName}");
-        sb.AppendLine(new string('-', 80));
-        sb.AppendLine();
-        sb.AppendLine($"Employee:       {entry.Employee.FullName} ({entry.Employee.EmployeeNumber})");
-        sb.AppendLine($"Department:     {entry.Employee.Department?.Name}");
-        sb.AppendLine($"Bank:           {entry.Employee.BankBranch?.Bank?.Name} - {entry.Employee.AccountNumber}");
-        sb.AppendLine();
-        sb.AppendLine(new string('-', 80));
-        sb.AppendLine($"{"EARNINGS",-40} {"DEDUCTIONS",40}");
-        sb.AppendLine(new string('-', 80));
-
-        // Only the Allowance lines are listed under earnings; basic salary is printed from
-        // entry.BasicSalary, so a Basic detail line is never shown.
-        var earnings = entry.Details.Where(d => d.Category == "Allowance" || d.Category == "Basic");
-        var deductions = entry.Details.Where(d => d.Category == "Deduction" || d.Category == "OtherDeduction");
-
-        // Gross Pay sits on the basic salary line in the right-hand column, so it appears once at
-        // the top rather than as an earnings total.
-        sb.AppendLine($"{"Basic Salary",-30} {entry.BasicSalary,12:N2}  {"Gross Pay",-20} {entry.GrossPay,20:N2}");
-        foreach (var earning in earnings.Where(d => d.Category == "Allowance"))
-        {
-            sb.AppendLine($"{earning.ItemName,-30} {earning.Amount,12:N2}");
-        }
-        sb.AppendLine();
-
-        sb.AppendLine($"{"Statutory Deductions",-40} {"Amount",12}");
-        // Deduction and OtherDeduction details are both printed under the Statutory Deductions
-        // heading, in the order the details were loaded.
-        foreach (var deduction in deductions)
-        {
-            sb.AppendLine($"{deduction.ItemName,-40} {deduction.Amount,12:N2}");
-        }
-
-        sb.AppendLine(new string('-', 80));
-        sb.AppendLine($"{"TOTAL DEDUCTIONS",-40} {entry.TotalDeductions,12:N2}");
-        sb.AppendLine(new string('-', 80));
-        sb.AppendLine($"{"NET PAY",-40} {entry.NetPay,12:N2}");
-        sb.AppendLine(new string('-', 80));
-
-        return Encoding.UTF8.GetBytes(sb.ToString());
-    }
-
     public async Task<byte[]> GenerateAllPayslipsAsync(int payrollPeriodId)
     {
         var entries = await _context.PayrollEntries

@@ -89,10 +89,10 @@ public class RolePermissionService : IRolePermissionService
 
     private static readonly Dictionary<UserRole, string[]> DefaultAllowed = new()
     {
-        [UserRole.Admin] = AllFeatures,
-        [UserRole.Manager] = new[] { "Payroll", "Leave", "Loans" },
+        [UserRole.Administrator] = AllFeatures,
+        [UserRole.HRManager] = new[] { "Payroll", "Leave", "Loans" },
         [UserRole.Accountant] = new[] { "Leave", "Loans" },
-        [UserRole.Clerk] = new[] { "Payroll", "Loans" },
-        [UserRole.Employee] = Array.Empty<string>()
+        [UserRole.PayrollManager] = new[] { "Payroll", "Loans" },
+        [UserRole.Viewer] = Array.Empty<string>()
     };
 }

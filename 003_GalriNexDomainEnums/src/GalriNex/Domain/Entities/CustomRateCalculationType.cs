@@ -10,5 +10,6 @@ public enum CustomRateCalculationType
     /// already-persisted numbers mean.
     /// </summary>
     PercentageOfGross = 0, // Apply as percentage of gross pay
-    FlatAmount = 1         // Apply as fixed amount
+    FlatAmount = 1,         // Apply as fixed amount
+    Both = 2
 }

@@ -1,0 +1,19 @@
+using GalriNex.Domain.Enums;
+
+namespace GalriNex.Domain.Entities;
+
+public class Company : BaseEntity
+{
+    public string Name { get; set; } = string.Empty;
+    public string KRAPin { get; set; } = string.Empty;
+    public string? NSSFNumber { get; set; }
+    public string? SHIFNumber { get; set; }
+    public string? Address { get; set; }
+    public string? Phone { get; set; }
+    public string? Email { get; set; }
+    public int PayDay { get; set; } = 28;
+    public decimal WorkDaysPerWeek { get; set; } = 5;
+    public ICollection<Department> Departments { get; set; } = new List<Department>();
+    public ICollection<Employee> Employees { get; set; } = new List<Employee>();
+    public ICollection<PayrollPeriod> PayrollPeriods { get; set; } = new List<PayrollPeriod>();
+}

@@ -1,0 +1,12 @@
+using GalriNex.Domain.Enums;
+
+namespace GalriNex.Domain.Entities;
+
+public class Department : BaseEntity
+{
+    public string Name { get; set; } = string.Empty;
+    public string? Code { get; set; }
+    public int CompanyId { get; set; }
+    public Company? Company { get; set; }
+    public ICollection<Employee> Employees { get; set; } = new List<Employee>();
+}

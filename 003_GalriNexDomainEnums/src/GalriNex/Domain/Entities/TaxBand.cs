@@ -1,0 +1,12 @@
+using GalriNex.Domain.Enums;
+
+namespace GalriNex.Domain.Entities;
+
+public class TaxBand : BaseEntity
+{
+    public int TaxTableId { get; set; }
+    public TaxTable? TaxTable { get; set; }
+    public decimal LowerLimit { get; set; }
+    public decimal? UpperLimit { get; set; }
+    public decimal Rate { get; set; }
+}
