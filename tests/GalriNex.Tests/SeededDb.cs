@@ -1,4 +1,6 @@
 using GalriNex.Application.Interfaces;
+using GalriNex.Domain.Entities;
+using GalriNex.Domain.Enums;
 using GalriNex.Infrastructure.Data;
 using GalriNex.Infrastructure.Services;
 using Microsoft.EntityFrameworkCore;
@@ -48,6 +50,37 @@ public sealed class SeededDb : IDisposable
         LicenseGuard.Initialize((LicenseService)db.Get<ILicenseService>());
         await DbSeeder.SeedAsync(db.Db);
         return db;
+    }
+
+    /// <summary>A company with two departments, written as SetupViewModel writes them.</summary>
+    public async Task<Company> AddCompanyAsync()
+    {
+        var company = new Company { Name = "Acacia Ltd", KRAPin = "P051234567X", PayDay = 28, WorkDaysPerWeek = 5, CreatedBy = "System" };
+        Db.Companies.Add(company);
+        await Db.SaveChangesAsync();
+        Db.Departments.AddRange(
+            new Department { Name = "Finance", Code = "FIN", CompanyId = company.Id, CreatedBy = "System" },
+            new Department { Name = "Operations", Code = "OPS", CompanyId = company.Id, CreatedBy = "System" });
+        await Db.SaveChangesAsync();
+        return company;
+    }
+
+    /// <summary>An active monthly-paid employee created through EmployeeService, as the employee form saves one.</summary>
+    public async Task<Employee> AddEmployeeAsync(Company company, string firstName, decimal basicSalary,
+        string department = "Finance", Action<Employee>? setup = null)
+    {
+        var number = await Get<IEmployeeService>().GenerateEmployeeNumberAsync(company.Id);
+        var employee = new Employee
+        {
+            CompanyId = company.Id, EmployeeNumber = number, FirstName = firstName, LastName = "Otieno",
+            DateOfBirth = new DateTime(1990, 1, 1), NationalId = "ID" + number, KRAPin = "A00" + number,
+            DepartmentId = Db.Departments.First(d => d.CompanyId == company.Id && d.Name == department).Id,
+            DesignationId = Db.Designations.First().Id, DateOfJoining = new DateTime(2024, 1, 1),
+            BasicSalary = basicSalary, BankName = "Equity Bank", BankAccountNumber = "0123" + number,
+            CreatedBy = "System"
+        };
+        setup?.Invoke(employee);
+        return await Get<IEmployeeService>().CreateEmployeeAsync(employee);
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
