@@ -1,11 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.Messaging;
 using Microsoft.Extensions.DependencyInjection;
-using GalriNex.Application.Common.Interfaces;
 using GalriNex.Domain.Entities;
 using GalriNex.Domain.Enums;
-using GalriNex.Infrastructure.Identity;
 using System.Windows;
 
 namespace GalriNex.UI.ViewModels;

@@ -7,18 +7,6 @@ using GalriNex.Domain.Enums;
 
 namespace GalriNex.UI.ViewModels;
 
-/// <summary>
-/// A plain editable copy of one role/feature permission row for the permissions grid. Id ties it
-/// back to the stored RolePermission when saving.
-/// </summary>
-public class RolePermissionItem
-{
-    public int Id { get; set; }
-    public UserRole Role { get; set; }
-    public string Feature { get; set; } = string.Empty;
-    public bool IsAllowed { get; set; }
-}
-
 public partial class UserManagementViewModel : ObservableObject
 {
     private readonly IAuthService _authService;
@@ -381,8 +369,8 @@ public partial class UserManagementViewModel : ObservableObject
         try
         {
             var trails = await _auditService.GetAuditTrailAsync(
-                fromDate: AuditFromDate,
-                toDate: AuditToDate.AddDays(1));
+                from: AuditFromDate,
+                to: AuditToDate.AddDays(1));
 
             AuditTrails.Clear();
             foreach (var a in trails)
