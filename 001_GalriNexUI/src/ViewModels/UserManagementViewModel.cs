@@ -381,8 +381,8 @@ public partial class UserManagementViewModel : ObservableObject
         try
         {
             var trails = await _auditService.GetAuditTrailAsync(
-                fromDate: AuditFromDate,
-                toDate: AuditToDate.AddDays(1));
+                from: AuditFromDate,
+                to: AuditToDate.AddDays(1));
 
             AuditTrails.Clear();
             foreach (var a in trails)
