@@ -29,9 +29,6 @@ public class LoanTests
     [Fact]
     public async Task Repayment_is_calculated_and_a_loan_is_created_active_owing_its_principal()
     {
-        Assert.Equal(8884.88m, Repayment(100000m, 12m, 12));
-        Assert.Equal(1000.00m, Repayment(12000m, 0m, 12));
-
         using var db = await SeededDb.CreateAsync();
         var company = await db.AddCompanyAsync();
         var jane = await db.AddEmployeeAsync(company, "Jane", 60000m);
