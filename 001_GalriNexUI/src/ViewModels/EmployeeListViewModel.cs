@@ -193,6 +193,16 @@ public partial class EmployeeListViewModel : ObservableObject
     public Array PayFrequencyValues => Enum.GetValues(typeof(PayFrequency));
     public Array PayRateTypeValues => Enum.GetValues(typeof(PayRateType));
 
+    public EmployeeListViewModel(IEmployeeService employeeService, IAuditService auditService,
+        CompanyIdHolder companyIdHolder, PayrollDbContext context, Func<int> getCompanyId)
+    {
+        _employeeService = employeeService;
+        _auditService = auditService;
+        _companyIdHolder = companyIdHolder;
+        _context = context;
+        _getCompanyId = getCompanyId;
+    }
+
     /// <summary>
     /// Debounces typing: each keystroke cancels the previous pending search, so a search runs only
     /// after 300 ms with no further change.
