@@ -19,20 +19,6 @@ public partial class EmployeeListViewModel : ObservableObject
     private readonly Func<int> _getCompanyId;
     private CancellationTokenSource? _searchCts;
 
-    public EmployeeListViewModel(
-        IEmployeeService employeeService,
-        IAuditService auditService,
-        CompanyIdHolder companyIdHolder,
-        PayrollDbContext context,
-        Func<int> getCompanyId)
-    {
-        _employeeService = employeeService;
-        _auditService = auditService;
-        _companyIdHolder = companyIdHolder;
-        _context = context;
-        _getCompanyId = getCompanyId;
-    }
-
     [ObservableProperty]
     private string _searchText = string.Empty;
 
