@@ -141,6 +141,7 @@ public class ReportTests : IClassFixture<ProcessedPayroll>
         var text = Text(await _p.Reports.GenerateLeaveReportAsync(_p.Company.Id, _p.LeaveStart.Year));
         Assert.Contains("Total leave records: 1", text);
         Assert.Matches(_p.Brian.EmployeeNumber + @"\s+Brian Otieno\s+2\b", text);
+        Assert.Contains($"Annual         {_p.LeaveStart:dd/MM/yyyy}  {_p.LeaveStart.AddDays(1):dd/MM/yyyy}       2", text);
     }
 
     [Fact]

@@ -235,7 +235,7 @@ public partial class ReportService : IReportService
                 // reason leaves the column empty.
                 if (reason?.Length > 30) reason = reason[..30] + "…";
 
-                sb.AppendLine($"  {l.LeaveType,-15}{l.StartDate:dd/MM/yyyy,-12}{l.EndDate:dd/MM/yyyy,-12}"
+                sb.AppendLine($"  {l.LeaveType,-15}{l.StartDate,-12:dd/MM/yyyy}{l.EndDate,-12:dd/MM/yyyy}"
                     + $"{l.TotalDays,6}  {l.Status,-12}{reason}");
             }
 
