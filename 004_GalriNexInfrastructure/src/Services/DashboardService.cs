@@ -74,7 +74,8 @@ public class DashboardService : IDashboardService
             TotalEmployees = employees.Count,
             ActiveEmployees = activeEmployees.Count,
             NewHiresThisMonth = employees.Count(e => e.DateOfJoining >= startOfMonth),
-            TerminationsThisMonth = employees.Count(e => e.DateOfTermination >= startOfMonth),
+            // Deactivation clears IsActive, so terminations are counted over all the company's rows.
+            TerminationsThisMonth = await _context.Employees.CountAsync(e => e.CompanyId == companyId && e.DateOfTermination >= startOfMonth),
             TotalPayrollCost = lastPayroll?.TotalGrossPay ?? 0,
             TotalNetPay = lastPayroll?.TotalNetPay ?? 0,
             TotalStatutoryDeductions = (lastPayroll != null) ? (lastPayroll.TotalPAYE + lastPayroll.TotalSHIF + lastPayroll.TotalNSSF + lastPayroll.TotalHousingLevy) : 0,
