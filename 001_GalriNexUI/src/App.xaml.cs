@@ -72,6 +72,7 @@ public partial class App : System.Windows.Application
             // Re-validated after the dialog so the title and holder reflect an activation that
             // just happened.
             licenseResult = licenseSvcEarly.ValidateLicense();
+            LicenseGuard.Refresh();
             if (!licenseResult.IsValid)
             {
                 MessageBox.Show(
