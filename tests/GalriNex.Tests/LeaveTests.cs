@@ -156,6 +156,13 @@ public class LeaveTests
         var staff = await db.Get<IEmployeeService>().GetEmployeesForPayrollPeriodAsync(company.Id, tuesday.AddDays(-1), tuesday.AddDays(7), PayFrequency.Monthly);
         var read = Assert.Single(Assert.Single(staff).LeaveRecords);
         Assert.Equal((LeaveType.Absence, 3), (read.LeaveType, read.TotalDays));
+
+        // Processing the month docks the three days, as the view model tells the user.
+        var payroll = db.Get<IPayrollService>();
+        var period = await payroll.ProcessPayrollAsync((await payroll.CreatePayrollPeriodAsync(company.Id, tuesday.Year, tuesday.Month)).Id);
+        var entry = (await payroll.GetEmployeePayrollEntry(emp.Id, period.Id))!;
+        Assert.Equal(3m, entry.AbsentDays);
+        Assert.True(entry.AbsenceDeduction > 0);
     }
 
     [Fact]

@@ -359,14 +359,15 @@ public class PayrollCalculationService : IPayrollCalculationService
         // Unpaid leave IS deducted from the pay base for all pay rate types.
         decimal unpaidLeaveDays = 0;
         // Pending leave is counted as well as approved leave. Only Unpaid and Compassionate leave
-        // reduce pay.
+        // and recorded absences reduce pay.
         foreach (var leave in employee.LeaveRecords.Where(l =>
             (l.Status == LeaveStatus.Approved || l.Status == LeaveStatus.Pending) &&
             l.StartDate.Date <= effectiveEnd.Date &&
             l.EndDate.Date >= effectiveStart.Date))
         {
-            // Unpaid and Compassionate leave are 100% deducted
-            if (leave.LeaveType == LeaveType.Unpaid || leave.LeaveType == LeaveType.Compassionate)
+            // Unpaid and Compassionate leave and absences are 100% deducted
+            if (leave.LeaveType == LeaveType.Unpaid || leave.LeaveType == LeaveType.Compassionate
+                || leave.LeaveType == LeaveType.Absence)
             {
                 var overlapStart = leave.StartDate.Date < effectiveStart.Date ? effectiveStart.Date : leave.StartDate.Date;
                 var overlapEnd = leave.EndDate.Date > effectiveEnd.Date ? effectiveEnd.Date : leave.EndDate.Date;
