@@ -54,6 +54,10 @@ public class EmployeeTests
         var sixth = await db.AddEmployeeAsync(co, "E6", 30000m);
         Assert.Equal("EMP006", sixth.EmployeeNumber);
         Assert.Equal(5, await db.Db.Employees.CountAsync(e => e.IsActive));
+
+        // Nor does bringing the first back pass the limit.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => db.Get<IEmployeeService>().ReactivateEmployeeAsync(first.Id));
+        Assert.Equal(5, await db.Db.Employees.CountAsync(e => e.IsActive));
     }
 
     [Fact]

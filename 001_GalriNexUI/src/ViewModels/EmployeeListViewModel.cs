@@ -624,7 +624,12 @@ public partial class EmployeeListViewModel : ObservableObject
 
         if (result == MessageBoxResult.Yes)
         {
-            await _employeeService.ReactivateEmployeeAsync(SelectedEmployee.Id);
+            try { await _employeeService.ReactivateEmployeeAsync(SelectedEmployee.Id); }
+            catch (InvalidOperationException ex)
+            {
+                System.Windows.MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             await _auditService.LogAsync(
                 _companyIdHolder.CurrentUserName, AuditAction.Update, "Employee", SelectedEmployee.Id,
                 $"Reactivated employee '{SelectedEmployee.EmployeeNumber} - {SelectedEmployee.FirstName} {SelectedEmployee.LastName}'.");

@@ -56,6 +56,9 @@ public class EmployeeService : IEmployeeService
         var employee = await _context.Employees.FindAsync(employeeId);
         if (employee != null)
         {
+            // A returning employee takes a place under the licence's limit like a new one.
+            if (!employee.IsActive)
+                LicenseGuard.EnforceEmployeeLimit(await _context.Employees.CountAsync(e => e.IsActive));
             employee.IsActive = true;
             employee.EmploymentStatus = EmploymentStatus.Active;
             // Clearing the termination date matters because the payroll query treats a non-null
