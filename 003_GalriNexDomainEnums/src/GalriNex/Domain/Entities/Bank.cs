@@ -7,5 +7,4 @@ public class Bank : BaseEntity
     public string Name { get; set; } = string.Empty;
     public string? Code { get; set; }
     public string? SwiftCode { get; set; }
-    public ICollection<BankBranch> Branches { get; set; } = new List<BankBranch>();
 }

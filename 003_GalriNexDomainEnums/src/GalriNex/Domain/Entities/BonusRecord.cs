@@ -7,7 +7,6 @@ public class BonusRecord : BaseEntity
     public int EmployeeId { get; set; }
     public Employee? Employee { get; set; }
     public int? PayrollPeriodId { get; set; }
-    public BonusType BonusType { get; set; }
     public decimal Amount { get; set; }
     public bool IsProcessed { get; set; }
 }

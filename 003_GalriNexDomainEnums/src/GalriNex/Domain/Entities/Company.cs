@@ -13,7 +13,4 @@ public class Company : BaseEntity
     public string? Email { get; set; }
     public int PayDay { get; set; } = 28;
     public decimal WorkDaysPerWeek { get; set; } = 5;
-    public ICollection<Department> Departments { get; set; } = new List<Department>();
-    public ICollection<Employee> Employees { get; set; } = new List<Employee>();
-    public ICollection<PayrollPeriod> PayrollPeriods { get; set; } = new List<PayrollPeriod>();
 }

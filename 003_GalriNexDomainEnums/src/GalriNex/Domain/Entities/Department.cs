@@ -8,5 +8,4 @@ public class Department : BaseEntity
     public string? Code { get; set; }
     public int CompanyId { get; set; }
     public Company? Company { get; set; }
-    public ICollection<Employee> Employees { get; set; } = new List<Employee>();
 }

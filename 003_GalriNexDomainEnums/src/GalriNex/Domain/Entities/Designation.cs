@@ -7,5 +7,4 @@ public class Designation : BaseEntity
     public string Title { get; set; } = string.Empty;
     public string? Code { get; set; }
     public int GradeLevel { get; set; }
-    public ICollection<Employee> Employees { get; set; } = new List<Employee>();
 }

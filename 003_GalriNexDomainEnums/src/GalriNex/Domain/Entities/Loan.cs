@@ -17,5 +17,4 @@ public class Loan : BaseEntity
     public DateTime DisbursementDate { get; set; }
     public DateTime? CompletionDate { get; set; }
     public LoanStatus Status { get; set; }
-    public ICollection<LoanRepayment> Repayments { get; set; } = new List<LoanRepayment>();
 }

@@ -7,9 +7,6 @@ public class OvertimeRecord : BaseEntity
     public int EmployeeId { get; set; }
     public Employee? Employee { get; set; }
     public int? PayrollPeriodId { get; set; }
-    public DateTime Date { get; set; }
-    public OvertimeType OvertimeType { get; set; }
-    public decimal Hours { get; set; }
     public decimal Amount { get; set; }
     public bool IsProcessed { get; set; }
 }

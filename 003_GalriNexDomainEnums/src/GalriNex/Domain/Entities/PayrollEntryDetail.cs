@@ -5,7 +5,6 @@ namespace GalriNex.Domain.Entities;
 public class PayrollEntryDetail : BaseEntity
 {
     public int PayrollEntryId { get; set; }
-    public PayrollEntry? PayrollEntry { get; set; }
     public string Category { get; set; } = string.Empty;
     public string ItemName { get; set; } = string.Empty;
     public decimal Amount { get; set; }

@@ -5,7 +5,6 @@ namespace GalriNex.Domain.Entities;
 public class TaxBand : BaseEntity
 {
     public int TaxTableId { get; set; }
-    public TaxTable? TaxTable { get; set; }
     public decimal LowerLimit { get; set; }
     public decimal? UpperLimit { get; set; }
     public decimal Rate { get; set; }
