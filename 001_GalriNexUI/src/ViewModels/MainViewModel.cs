@@ -208,7 +208,7 @@ namespace GalriNex.UI.ViewModels
             static bool HasPermission(List<Domain.Entities.RolePermission> perms, string feature)
                 => perms.FirstOrDefault(p => p.Feature == feature)?.IsAllowed ?? false;
 
-            // SuperAdmin overrides all permissions
+            // Administrator overrides all permissions
             CanAccessPayroll = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "Payroll");
             CanAccessLeave = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "Leave");
             CanAccessLoans = role == Domain.Enums.UserRole.Administrator || HasPermission(permissions, "Loans");
