@@ -105,6 +105,7 @@ public class PayrollTests
             e.Allowances.Add(new EmployeeAllowance { AllowanceType = AllowanceType.Leave, IsAutoCalculated = true, CalculationPercentage = 8.33m });
             e.Deductions.Add(new EmployeeDeduction { DeductionType = DeductionType.SaccoContribution, Amount = 2000 });
             e.Deductions.Add(new EmployeeDeduction { DeductionType = DeductionType.Pension, Amount = 5, IsPercentage = true });
+            e.Deductions.Add(new EmployeeDeduction { DeductionType = DeductionType.Disciplinary, Amount = 2000 });
         });
         r.Ctx.LeaveRecords.Add(new LeaveRecord { LeaveType = LeaveType.Annual, EmployeeId = emp.Id, StartDate = D(3, 3), EndDate = D(3, 7), TotalDays = 5, Status = LeaveStatus.Approved });
         await r.Ctx.SaveChangesAsync();
@@ -118,8 +119,8 @@ public class PayrollTests
         Assert.Equal(741.90m, e.Details.Single(d => d.Category == "Deduction").Amount);
         // Taxable 62134.13: 2400 + 2083.25 + 29801.13 x 30% = 13423.59, less reliefs 2400 + 306.03 + 166.93.
         Assert.Equal((62134.13m, 13423.59m, 10550.63m), (e.TaxableIncome, e.TaxBeforeRelief, e.PAYE));
-        // Net 74190 - 20397.00 statutory (with HELB 1500) - 5709.50 other (with SACCO 2000).
-        Assert.Equal((1500m, 2000m, 48083.50m), (e.HELBDeduction, e.SaccoDeduction, e.NetPay));
+        // Net 74190 - 20397.00 statutory (with HELB 1500) - 7709.50 other (with SACCO 2000 and disciplinary 2000).
+        Assert.Equal((1500m, 2000m, 2000m, 46083.50m), (e.HELBDeduction, e.SaccoDeduction, e.OtherDeductions, e.NetPay));
     }
 
     [Fact]

@@ -789,6 +789,7 @@ public class PayrollCalculationService : IPayrollCalculationService
                     entry.AdvanceRepayment += amount;
                     break;
                 case DeductionType.Other:
+                case DeductionType.Disciplinary:
                     entry.OtherDeductions += amount;
                     break;
             }
