@@ -1,4 +1,5 @@
 using GalriNex.Application.Interfaces;
+using Microsoft.Data.Sqlite;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -53,6 +54,10 @@ public class BackupService : IBackupService
     {
         if (!File.Exists(backupFilePath))
             throw new InvalidOperationException("Backup file not found.");
+
+        // Pooled connections are closed first: each writes its -wal into the database file as it
+        // closes, which after the copy would put the replaced data back into the restored file.
+        SqliteConnection.ClearAllPools();
 
         // We overwrite the main database file
         await Task.Run(() => File.Copy(backupFilePath, _dbPath, true));
