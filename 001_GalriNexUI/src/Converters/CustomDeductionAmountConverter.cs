@@ -12,11 +12,11 @@ public class CustomDeductionAmountConverter : IValueConverter
 {
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        var sum = value is PayrollEntry { Details: not null } entry && parameter is string itemName
+        var sum = value is PayrollEntry entry && parameter is string itemName
             ? entry.Details.Where(d => (d.Category == "Deduction" || d.Category == "OtherDeduction") && d.ItemName == itemName).Sum(d => d.Amount)
             : 0m;
-        // A text cell gets the amount formatted, since the binding does not convert the result.
-        return targetType == typeof(string) ? sum.ToString("N2", culture) : sum;
+        // The one caller binds a TextBlock's text, so the amount is given formatted.
+        return sum.ToString("N2", culture);
     }
 
     public object ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)

@@ -4,8 +4,6 @@ namespace GalriNex.Domain.Entities;
 
 public class BonusRecord : BaseEntity
 {
-    public int EmployeeId { get; set; }
-    public Employee? Employee { get; set; }
     public int? PayrollPeriodId { get; set; }
     public decimal Amount { get; set; }
     public bool IsProcessed { get; set; }

@@ -11,6 +11,6 @@ public class Company : BaseEntity
     public string? Address { get; set; }
     public string? Phone { get; set; }
     public string? Email { get; set; }
-    public int PayDay { get; set; } = 28;
+    public int PayDay { get; set; }
     public decimal WorkDaysPerWeek { get; set; } = 5;
 }

@@ -7,5 +7,4 @@ public class Department : BaseEntity
     public string Name { get; set; } = string.Empty;
     public string? Code { get; set; }
     public int CompanyId { get; set; }
-    public Company? Company { get; set; }
 }

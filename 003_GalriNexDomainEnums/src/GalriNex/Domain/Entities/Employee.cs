@@ -10,7 +10,6 @@ public class Employee : BaseEntity
     public string FirstName { get; set; } = string.Empty;
     public string? MiddleName { get; set; }
     public string LastName { get; set; } = string.Empty;
-    public string FullName => string.IsNullOrWhiteSpace(MiddleName) ? $"{FirstName} {LastName}" : $"{FirstName} {MiddleName} {LastName}";
     public DateTime DateOfBirth { get; set; }
     public Gender Gender { get; set; }
     public MaritalStatus MaritalStatus { get; set; }

@@ -4,8 +4,6 @@ namespace GalriNex.Domain.Entities;
 
 public class EmployeeAllowance : BaseEntity
 {
-    public int EmployeeId { get; set; }
-    public Employee? Employee { get; set; }
     public AllowanceType AllowanceType { get; set; }
     public string Name { get; set; } = string.Empty;
     public decimal Amount { get; set; }

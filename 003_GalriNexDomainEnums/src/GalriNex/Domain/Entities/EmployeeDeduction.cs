@@ -5,7 +5,6 @@ namespace GalriNex.Domain.Entities;
 public class EmployeeDeduction : BaseEntity
 {
     public int EmployeeId { get; set; }
-    public Employee? Employee { get; set; }
     public DeductionType DeductionType { get; set; }
     public string Name { get; set; } = string.Empty;
     public decimal Amount { get; set; }
