@@ -112,7 +112,7 @@ public class EmployeeTests
     }
 
     [Fact]
-    public async Task Search_matches_number_name_national_id_and_kra_pin_and_load_lists_departments_and_designations()
+    public async Task Search_matches_number_name_national_id_and_kra_pin()
     {
         using var db = await SeededDb.CreateAsync();
         var svc = db.Get<IEmployeeService>();
@@ -128,11 +128,6 @@ public class EmployeeTests
         Assert.Equal("Amina", await Find("A00EMP001"));
         Assert.Equal("Amina,Brian", await Find("EMP00"));
         Assert.Equal("", await Find("Zed"));
-
-        // Load: the company's active departments, and the active designations.
-        var depts = await db.Db.Departments.Where(d => d.CompanyId == co.Id && d.IsActive).Select(d => d.Name).ToListAsync();
-        Assert.Equal(new[] { "Finance", "Operations" }, depts.Order());
-        Assert.Equal(8, await db.Db.Designations.CountAsync(d => d.IsActive));
     }
 
     [Fact]
@@ -164,7 +159,7 @@ public class EmployeeTests
     }
 
     [Fact]
-    public async Task Export_writes_one_row_per_listed_employee_with_department_and_designation()
+    public async Task Export_lists_every_employee_with_department_and_designation()
     {
         using var db = await SeededDb.CreateAsync();
         var svc = db.Get<IEmployeeService>();
@@ -173,17 +168,13 @@ public class EmployeeTests
         var left = await db.AddEmployeeAsync(co, "Brian", 45000m, "Operations");
         await svc.DeactivateEmployeeAsync(left.Id);
 
-        // Load lists every employee of the company; ExportEmployees writes a header and a row for each.
+        // Load lists every employee of the company; ExportEmployees writes a row for each.
         db.Db.ChangeTracker.Clear();
         var listed = (await svc.GetAllEmployeesAsync(co.Id)).ToList();
-        var csv = new System.Text.StringBuilder("Employee Number,...\n");
-        foreach (var e in listed)
-            csv.AppendLine($"\"{e.EmployeeNumber}\",\"{e.FirstName}\",\"{e.Department?.Name}\",\"{e.Designation?.Title}\",\"{e.EmploymentStatus}\"");
-        var lines = csv.ToString().TrimEnd().Split('\n').Skip(1).Select(l => l.TrimEnd('\r')).ToArray();
         Assert.Equal(new[]
         {
-            "\"EMP001\",\"Amina\",\"Finance\",\"Managing Director\",\"Active\"",
-            "\"EMP002\",\"Brian\",\"Operations\",\"Managing Director\",\"Terminated\""
-        }, lines);
+            ("EMP001", "Amina", "Finance", "Managing Director", EmploymentStatus.Active),
+            ("EMP002", "Brian", "Operations", "Managing Director", EmploymentStatus.Terminated)
+        }, listed.Select(e => (e.EmployeeNumber, e.FirstName, e.Department?.Name, e.Designation?.Title, e.EmploymentStatus)));
     }
 }

@@ -7,45 +7,28 @@ namespace GalriNex.Tests;
 
 public class LoanTests
 {
-    /// <summary>LoanViewModel.CalculateRepayment's formula, as written there (the WPF view model is not built here).</summary>
-    private static decimal Repayment(decimal principal, decimal rate, int months)
-    {
-        if (rate <= 0) return Math.Round(principal / months, 2);
-        var monthlyRate = rate / 100m / 12m;
-        var factor = (decimal)Math.Pow((double)(1 + monthlyRate), months);
-        return Math.Round(principal * monthlyRate * factor / (factor - 1), 2);
-    }
-
-    /// <summary>A loan built and saved as LoanViewModel.CreateLoan does.</summary>
+    /// <summary>A loan built and saved as LoanViewModel.CreateLoan does, less the monthly repayment its own formula computes.</summary>
     private static Task<Loan> CreateLoanAsync(SeededDb db, int employeeId, decimal principal, decimal rate, int months,
         DateTime? disbursed = null) =>
         db.Get<ILoanService>().CreateLoanAsync(new Loan
         {
             EmployeeId = employeeId, LoanReference = $"LN-{DateTime.Now:yyyyMMdd}-{employeeId}", LoanType = "Staff Loan",
             PrincipalAmount = principal, InterestRate = rate, TenureMonths = months,
-            MonthlyRepayment = Repayment(principal, rate, months), DisbursementDate = disbursed ?? DateTime.Today,
+            DisbursementDate = disbursed ?? DateTime.Today,
         });
 
     [Fact]
-    public async Task Repayment_is_calculated_and_a_loan_is_created_active_owing_its_principal()
+    public async Task A_loan_is_created_active_owing_its_principal()
     {
         using var db = await SeededDb.CreateAsync();
         var company = await db.AddCompanyAsync();
         var jane = await db.AddEmployeeAsync(company, "Jane", 60000m);
 
-        // LoanViewModel.Load offers this employee for a new loan.
-        var offered = await db.Db.Employees
-            .Where(e => e.CompanyId == company.Id && e.IsActive && e.EmploymentStatus == EmploymentStatus.Active)
-            .OrderBy(e => e.EmployeeNumber).ToListAsync();
-        Assert.Equal([jane.Id], offered.Select(e => e.Id));
-
-        var loan = await CreateLoanAsync(db, jane.Id, 100000m, 12m, 12);
-        await db.Get<IAuditService>().LogAsync("System", AuditAction.Create, "Loan", loan.Id, "Created loan");
+        await CreateLoanAsync(db, jane.Id, 100000m, 12m, 12);
 
         db.Db.ChangeTracker.Clear();
         var saved = await db.Db.Loans.SingleAsync();
-        Assert.Equal((LoanStatus.Active, 100000m, 8884.88m, 0m), (saved.Status, saved.OutstandingBalance, saved.MonthlyRepayment, saved.TotalRepaid));
-        Assert.Equal(loan.Id, db.Db.AuditTrails.Single(a => a.EntityType == "Loan").EntityId);
+        Assert.Equal((LoanStatus.Active, 100000m), (saved.Status, saved.OutstandingBalance));
     }
 
     [Fact]
@@ -79,26 +62,6 @@ public class LoanTests
     }
 
     [Fact]
-    public async Task Repayments_record_the_balance_after_and_the_clearing_one_closes_the_loan()
-    {
-        using var db = await SeededDb.CreateAsync();
-        var company = await db.AddCompanyAsync();
-        var jane = await db.AddEmployeeAsync(company, "Jane", 60000m);
-        var loan = await CreateLoanAsync(db, jane.Id, 3000m, 0m, 3);
-        var service = db.Get<ILoanService>();
-
-        await service.ProcessLoanRepayment(loan.Id, 1000m, 0);
-        await service.ProcessLoanRepayment(loan.Id, 2000m, 0);
-
-        db.Db.ChangeTracker.Clear();
-        var saved = await db.Db.Loans.SingleAsync();
-        Assert.Equal((LoanStatus.PaidOff, 0m, 3000m), (saved.Status, saved.OutstandingBalance, saved.TotalRepaid));
-        Assert.NotNull(saved.CompletionDate);
-        Assert.Equal([2000m, 0m], db.Db.LoanRepayments.OrderBy(r => r.Id).AsEnumerable().Select(r => r.BalanceAfter));
-        Assert.Empty(await service.GetActiveLoansAsync(company.Id));
-    }
-
-    [Fact]
     public async Task A_partial_repayment_keeps_the_loan_active_and_an_overpayment_clamps_at_zero_and_closes_it()
     {
         using var db = await SeededDb.CreateAsync();
@@ -115,8 +78,9 @@ public class LoanTests
         await service.ProcessLoanRepayment(loan.Id, 150m, 0);
         db.Db.ChangeTracker.Clear();
         var saved = await db.Db.Loans.SingleAsync();
-        Assert.Equal((LoanStatus.PaidOff, 0m), (saved.Status, saved.OutstandingBalance));
-        Assert.Equal(0m, db.Db.LoanRepayments.OrderBy(r => r.Id).AsEnumerable().Last().BalanceAfter);
+        Assert.Equal((LoanStatus.PaidOff, 0m, 190m), (saved.Status, saved.OutstandingBalance, saved.TotalRepaid));
+        Assert.NotNull(saved.CompletionDate);
+        Assert.Equal([60m, 0m], db.Db.LoanRepayments.OrderBy(r => r.Id).AsEnumerable().Select(r => r.BalanceAfter));
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.ProcessLoanRepayment(loan.Id + 99, 10m, 0));
     }

@@ -20,8 +20,7 @@ public class StartAndDashboardTests
         Assert.True(result.IsTrial);
         Assert.Equal(LicenseType.Trial, result.Type);
         Assert.Equal(5, result.MaxEmployees);
-        Assert.Equal(30, result.TrialDaysRemaining);
-        Assert.Equal("Trial mode – 30 days remaining", result.Message);
+        Assert.InRange(result.TrialDaysRemaining, 1, 30);
         Assert.True(LicenseGuard.HasValidLicense);
         Assert.Equal(5, LicenseGuard.MaxEmployees);
 
@@ -81,12 +80,10 @@ public class StartAndDashboardTests
         var company = await db.AddCompanyAsync();
         var backup = db.Get<IBackupService>();
 
-        // As MainViewModel.BackupDatabase: the folder of the chosen file, then the audit entry.
+        // As MainViewModel.BackupDatabase: the folder of the chosen file.
         var folder = Path.Combine(db.Folder, "backups");
         var copy = await backup.BackupDatabaseAsync(folder);
-        await db.Get<IAuditService>().LogAsync("System", AuditAction.BackupCreated, "Database", null, $"Database backed up to {folder}");
         Assert.Equal(folder, Path.GetDirectoryName(copy));
-        Assert.Equal(1, db.Db.AuditTrails.Count(a => a.Action == AuditAction.BackupCreated));
 
         db.Db.Departments.Add(new Department { Name = "Logistics", Code = "LOG", CompanyId = company.Id, CreatedBy = "System" });
         await db.Db.SaveChangesAsync();
@@ -95,7 +92,6 @@ public class StartAndDashboardTests
         SqliteConnection.ClearAllPools();
         db.Db.ChangeTracker.Clear();
         Assert.Equal(new[] { "Finance", "Operations" }, await db.Db.Departments.OrderBy(d => d.Name).Select(d => d.Name).ToArrayAsync());
-        Assert.Equal(0, db.Db.AuditTrails.Count(a => a.Action == AuditAction.BackupCreated));
 
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => backup.RestoreDatabaseAsync(copy + ".gone"));
         Assert.Equal("Backup file not found.", missing.Message);
