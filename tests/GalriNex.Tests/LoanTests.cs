@@ -38,11 +38,7 @@ public class LoanTests
         var company = await db.AddCompanyAsync();
         var jane = await db.AddEmployeeAsync(company, "Jane", 60000m);
         var paul = await db.AddEmployeeAsync(company, "Paul", 50000m);
-        var other = new Company { Name = "Baobab Ltd", KRAPin = "P059999999X", PayDay = 28, WorkDaysPerWeek = 5, CreatedBy = "System" };
-        db.Db.Companies.Add(other);
-        await db.Db.SaveChangesAsync();
-        db.Db.Departments.Add(new Department { Name = "Finance", Code = "FIN", CompanyId = other.Id, CreatedBy = "System" });
-        await db.Db.SaveChangesAsync();
+        var other = await db.AddCompanyAsync();
         var outsider = await db.AddEmployeeAsync(other, "Omar", 40000m);
 
         var old = await CreateLoanAsync(db, jane.Id, 1000m, 0m, 2, new DateTime(2024, 3, 1));
