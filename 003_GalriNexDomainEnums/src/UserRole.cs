@@ -1,7 +1,7 @@
 namespace GalriNex.Domain.Enums;
 
 /// <summary>
-/// Administrator is zero, so an unset role defaults to Administrator; assign roles explicitly.
+/// Administrator is zero; a new AppUser starts as Viewer, so a user given no role gets no features.
 /// </summary>
 public enum UserRole
 {

@@ -91,6 +91,17 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task A_user_created_without_a_role_is_a_viewer_with_no_features()
+    {
+        using var db = await SeededDb.CreateAsync();
+        await db.Get<IAuthService>().CreateUserAsync(new AppUser { Username = "norole", FullName = "Wanjiku Mwangi" }, "pass123");
+
+        var user = (await SignInAsync(db, "norole", "pass123"))!;
+        Assert.Equal(UserRole.Viewer, user.Role);
+        Assert.All(await GatesAsync(db, user.Role), Assert.False);
+    }
+
+    [Fact]
     public async Task Lock_and_unlock_a_user_from_the_list()
     {
         using var db = await SeededDb.CreateAsync();

@@ -8,7 +8,7 @@ public class AppUser : BaseEntity
     public string PasswordHash { get; set; } = string.Empty;
     public string FullName { get; set; } = string.Empty;
     public string? Email { get; set; }
-    public UserRole Role { get; set; }
+    public UserRole Role { get; set; } = UserRole.Viewer;
     public int FailedLoginAttempts { get; set; }
     public bool IsLocked { get; set; }
     public DateTime? LastLogin { get; set; }
