@@ -81,7 +81,7 @@ public class AuthTests
 
         var signedIn = await SignInAsync(db, "clerk1", "pass123");
         Assert.Equal((clerk.Id, UserRole.Cashier, "Wanjiku Mwangi"), (signedIn!.Id, signedIn.Role, signedIn.FullName));
-        Assert.Equal(DbSeeder.HashPassword("pass123"), Stored(db, clerk.Id).PasswordHash);
+        Assert.True(DbSeeder.VerifyPassword("pass123", Stored(db, clerk.Id).PasswordHash));
 
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => CreateUserAsync(db, "cLERK1"));
         Assert.Equal("Username 'cLERK1' already exists.", ex.Message);
@@ -99,6 +99,22 @@ public class AuthTests
         var user = (await SignInAsync(db, "norole", "pass123"))!;
         Assert.Equal(UserRole.Viewer, user.Role);
         Assert.All(await GatesAsync(db, user.Role), Assert.False);
+    }
+
+    [Fact]
+    public async Task Same_password_is_stored_salted_apart_and_an_unsalted_stored_hash_still_signs_in()
+    {
+        using var db = await SeededDb.CreateAsync();
+        var one = await CreateUserAsync(db, "clerk1");
+        var two = await CreateUserAsync(db, "clerk2");
+        Assert.NotEqual(Stored(db, one.Id).PasswordHash, Stored(db, two.Id).PasswordHash);
+        Assert.NotNull(await SignInAsync(db, "clerk2", "pass123"));
+
+        // A database written before salting holds Base64 SHA-256 of the password.
+        one.PasswordHash = Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData("pass123"u8.ToArray()));
+        await db.Db.SaveChangesAsync();
+        Assert.NotNull(await SignInAsync(db, "clerk1", "pass123"));
+        Assert.Null(await SignInAsync(db, "clerk1", "pass124"));
     }
 
     [Fact]

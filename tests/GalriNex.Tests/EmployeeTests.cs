@@ -61,7 +61,7 @@ public class EmployeeTests
     }
 
     [Fact]
-    public async Task Number_after_EMP009_is_EMP010_then_EMP011()
+    public async Task Number_after_EMP009_is_EMP010_then_EMP011_and_after_EMP1000_is_EMP1001()
     {
         using var db = await SeededDb.CreateAsync();
         var svc = db.Get<IEmployeeService>();
@@ -71,6 +71,9 @@ public class EmployeeTests
         Assert.Equal("EMP010", await svc.GenerateEmployeeNumberAsync(co.Id));
         await db.AddEmployeeAsync(co, "Ten", 30000m);
         Assert.Equal("EMP011", await svc.GenerateEmployeeNumberAsync(co.Id));
+        await db.AddEmployeeAsync(co, "Last", 30000m, setup: e => e.EmployeeNumber = "EMP999");
+        await db.AddEmployeeAsync(co, "Thousand", 30000m);
+        Assert.Equal("EMP1001", await svc.GenerateEmployeeNumberAsync(co.Id));
     }
 
     [Fact]

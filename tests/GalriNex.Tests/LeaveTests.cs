@@ -48,6 +48,11 @@ public class LeaveTests
 
         var pending = await leave.GetPendingLeavesAsync(company.Id);
         Assert.Equal(new[] { "Wanjiru", "Kamau" }, pending.Select(l => l.Employee!.FirstName));
+
+        // Across New Year on a seven-day week: 30 December to 2 January less New Year's Day.
+        company.WorkDaysPerWeek = 7;
+        await db.Db.SaveChangesAsync();
+        Assert.Equal(3, (await Apply(leave, kamau, LeaveType.Annual, new DateTime(Monday.Year, 12, 30), 3)).TotalDays);
     }
 
     [Fact]
@@ -111,6 +116,26 @@ public class LeaveTests
         db.Db.ChangeTracker.Clear();
         balance = (await leave.GetLeaveBalanceAsync(emp.Id, year))!;
         Assert.Equal((0m, 21m), (balance.AnnualUsed, balance.AnnualBalance));
+    }
+
+    [Fact]
+    public async Task Approval_rechecks_the_balance_and_takes_only_pending_requests()
+    {
+        var (db, company, leave) = await StartAsync();
+        using var _ = db;
+        var emp = await db.AddEmployeeAsync(company, "Wambui", 60000m);
+
+        // Two requests of 15 working days each pass against the 21-day balance while pending.
+        var first = await Apply(leave, emp, LeaveType.Annual, Monday, 18);
+        var second = await Apply(leave, emp, LeaveType.Annual, Monday.AddDays(35), 18);
+        await leave.ApproveLeaveAsync(first.Id, "HR");
+        Assert.Equal("Insufficient Annual leave balance. Requested: 15 day(s), Remaining: 6 day(s).", await Err(() => leave.ApproveLeaveAsync(second.Id, "HR")));
+
+        Assert.Equal("Only pending leave can be approved.", await Err(() => leave.ApproveLeaveAsync(first.Id, "HR")));
+        Assert.Equal("Only pending leave can be rejected.", await Err(() => leave.RejectLeaveAsync(first.Id, "HR", "x")));
+        db.Db.ChangeTracker.Clear();
+        Assert.Equal(15m, (await leave.GetLeaveBalanceAsync(emp.Id, Monday.Year))!.AnnualUsed);
+        Assert.Equal(LeaveStatus.Pending, Assert.Single(await leave.GetPendingLeavesAsync(company.Id)).Status);
     }
 
     [Fact]

@@ -196,6 +196,33 @@ public class PayrollTests
     }
 
     [Fact]
+    public async Task Reversal_reactivates_only_the_one_offs_that_its_own_approval_ended()
+    {
+        using var r = await Run.StartAsync();
+        EmployeeDeduction OneOff(string name) => new() { DeductionType = DeductionType.Other, Name = name, Amount = 500, IsRecurring = false };
+        var emp = await r.Staff("Amina", 50000, e => { e.Deductions.Add(OneOff("March")); e.Deductions.Add(OneOff("Removed")); });
+        string[] Active() => r.Ctx.EmployeeDeductions.AsNoTracking().Where(d => d.IsActive).Select(d => d.Name).ToArray();
+        // Taken off the employee form, as EmployeeListViewModel does: inactive, no UpdatedBy.
+        var removed = r.Ctx.EmployeeDeductions.Single(d => d.Name == "Removed");
+        (removed.IsActive, removed.UpdatedAt) = (false, DateTime.Now);
+        await r.Ctx.SaveChangesAsync();
+
+        await r.Pay.ApprovePayrollAsync((await r.Processed(3)).Id, "boss");
+        var fine = OneOff("April");
+        fine.EmployeeId = emp.Id;
+        r.Ctx.EmployeeDeductions.Add(fine);
+        await r.Ctx.SaveChangesAsync();
+        var april = await r.Processed(4);
+        await r.Pay.ApprovePayrollAsync(april.Id, "boss");
+        Assert.Empty(Active());
+
+        await r.Pay.ReversePayrollAsync(april.Id, "boss");
+        Assert.Equal(new[] { "April" }, Active());
+        await r.Pay.ReversePayrollAsync((await r.Processed(5)).Id, "admin");
+        Assert.Equal(new[] { "April" }, Active());
+    }
+
+    [Fact]
     public async Task One_entry_and_its_payslip_are_shown()
     {
         using var r = await Run.StartAsync();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using GalriNex.Application.Interfaces;
 using GalriNex.Domain.Entities;
@@ -161,6 +162,31 @@ public class ReportTests : IClassFixture<ProcessedPayroll>
         var text = Text(await _p.Reports.GenerateCustomStatutoryRateReportAsync(_p.March.Id, "NITA"));
         Assert.Contains("Total Employees: 2", text);
         Assert.Contains("100.00", text);
+    }
+
+    [Fact]
+    public async Task NSSF_footer_sums_its_rows_P10_declares_a_cross_month_week_once_and_bank_csv_quotes_fields()
+    {
+        using var db = await SeededDb.CreateAsync();
+        var co = await db.AddCompanyAsync();
+        var high = await db.AddEmployeeAsync(co, "Wairimu, Jane", 100000);
+        var casual = await db.AddEmployeeAsync(co, "Kip", 40000, setup: e => e.PayFrequency = PayFrequency.Weekly);
+        // A later NSSF version with a 72,000 upper limit: stored employer NSSF 4,320, the rows' 6% tiers 6,000.
+        await db.Get<IStatutoryRateService>().SaveNSSFRateAsync(new NSSFRate { TierILimit = 8000, TierIILimit = 72000, EmployeeRateTierI = 6,
+            EmployeeRateTierII = 6, EmployerRateTierI = 6, EmployerRateTierII = 6, EffectiveFrom = new DateTime(2025, 2, 1) });
+        var payroll = db.Get<IPayrollService>();
+        var march = await payroll.ProcessPayrollAsync((await payroll.CreatePayrollPeriodAsync(co.Id, 2025, 3)).Id);
+        // Week 14 runs from Monday 31 March to Sunday 6 April.
+        await payroll.ProcessPayrollAsync((await payroll.CreatePayrollPeriodAsync(co.Id, 2025, 3, PayFrequency.Weekly, 14)).Id);
+        var reports = db.Get<IReportService>();
+
+        Assert.Matches(@"TOTAL\s+480\.00\s+3,840\.00\s+4,320\.00\s+480\.00\s+5,520\.00\s+6,000\.00\s+10,320\.00", Text(await reports.GenerateNSSFReportAsync(march.Id)));
+        Assert.DoesNotContain(casual.KRAPin, Text(await reports.GenerateP10ReportAsync(co.Id, 2025, 3)));
+        Assert.Contains(casual.KRAPin, Text(await reports.GenerateP10ReportAsync(co.Id, 2025, 4)));
+
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        var net = db.Db.PayrollEntries.Single(e => e.EmployeeId == high.Id).NetPay.ToString("F2", CultureInfo.InvariantCulture);
+        Assert.Contains($"{high.BankAccountNumber},\"Wairimu, Jane Otieno\",{net},SAL-202503-{high.EmployeeNumber}", Text(await reports.GenerateBankFileCsvAsync(march.Id)));
     }
 
     [Fact]

@@ -182,4 +182,26 @@ public class StatutoryRateTests
         Assert.Empty(await svc.GetEffectiveCustomRatesAsync(Jul1));
         Assert.False((await db.Db.CustomStatutoryRates.SingleAsync()).IsActive);
     }
+
+    [Fact]
+    public async Task A_failed_rate_read_is_an_error_that_stops_payroll_not_a_missing_rate()
+    {
+        using var db = await SeededDb.CreateAsync();
+        var co = await db.AddCompanyAsync();
+        await db.AddEmployeeAsync(co, "Amina", 50000m);
+        var payroll = db.Get<IPayrollService>();
+        var period = await payroll.CreatePayrollPeriodAsync(co.Id, 2025, 3);
+        // A database that has lost its rate tables.
+        await db.Db.Database.ExecuteSqlRawAsync(
+            "DROP TABLE StatutorySettings; DROP TABLE NSSFRates; DROP TABLE SHIFRates; DROP TABLE TaxBands; DROP TABLE TaxTables; DROP TABLE CustomStatutoryRates");
+
+        var svc = db.Get<IStatutoryRateService>();
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetEffectiveSettingsAsync(Jul1));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetEffectiveNSSFRateAsync(Jul1));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetEffectiveSHIFRateAsync(Jul1));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetEffectiveTaxTableAsync(Jul1));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => svc.GetEffectiveCustomRatesAsync(Jul1));
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => payroll.ProcessPayrollAsync(period.Id));
+        Assert.Equal("The statutory rates could not be read.", refused.Message);
+    }
 }

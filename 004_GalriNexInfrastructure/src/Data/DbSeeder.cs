@@ -497,15 +497,27 @@ public static class DbSeeder
         }
     }
 
+    /// <summary>
+    /// PBKDF2 with a random salt, stored as "salt:hash" in Base64.
+    /// </summary>
     public static string HashPassword(string password)
     {
-        var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(password));
-        return Convert.ToBase64String(bytes);
+        var salt = RandomNumberGenerator.GetBytes(16);
+        var bytes = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+        return $"{Convert.ToBase64String(salt)}:{Convert.ToBase64String(bytes)}";
     }
 
+    /// <summary>
+    /// Also reads hashes stored before salting: a single unsalted SHA-256 in Base64, with no ':'.
+    /// </summary>
     public static bool VerifyPassword(string password, string hash)
     {
-        return HashPassword(password) == hash;
+        var parts = hash.Split(':');
+        if (parts.Length != 2)
+            return Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(password))) == hash;
+        var expected = Convert.FromBase64String(parts[1]);
+        return CryptographicOperations.FixedTimeEquals(expected,
+            Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[0]), 100_000, HashAlgorithmName.SHA256, expected.Length));
     }
 
     /// <summary>
@@ -630,6 +642,9 @@ public static class DbSeeder
                 CreatedBy = "System"
             });
         }
+
+        // Saved first, so clearing the tracker below for the holidays keeps these seeds.
+        await context.SaveChangesAsync();
 
         // Public Holidays 2025/2026
         try

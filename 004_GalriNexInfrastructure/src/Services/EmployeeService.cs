@@ -154,10 +154,11 @@ public class EmployeeService : IEmployeeService
 
     public async Task<string> GenerateEmployeeNumberAsync(int companyId)
     {
-        // Get the highest employee number for this company
+        // Get the highest employee number for this company; a longer number is the higher, so
+        // "EMP1000" comes before "EMP999".
         var lastEmployee = await _context.Employees
             .Where(e => e.CompanyId == companyId)
-            .OrderByDescending(e => e.EmployeeNumber)
+            .OrderByDescending(e => e.EmployeeNumber.Length).ThenByDescending(e => e.EmployeeNumber)
             .FirstOrDefaultAsync();
         
         if (lastEmployee == null)

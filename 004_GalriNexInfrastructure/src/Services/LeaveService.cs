@@ -101,9 +101,9 @@ namespace GalriNex.Infrastructure.Services
 
         public async Task<LeaveRecord> ApplyLeaveAsync(LeaveRecord leave)
         {
-            // Only holidays from the start year are loaded, so holidays in a following year are
-            // not excluded from leave that spans New Year.
-            var holidaysEnum = await GetPublicHolidaysAsync(leave.StartDate.Year);
+            // Leave that spans New Year also takes the holidays of the end year.
+            var holidaysEnum = (await GetPublicHolidaysAsync(leave.StartDate.Year))
+                .Concat(leave.EndDate.Year != leave.StartDate.Year ? await GetPublicHolidaysAsync(leave.EndDate.Year) : []);
             var holidays = holidaysEnum.Select(h => h.Date).ToList();
             var holidaySet = new HashSet<DateTime>(holidays.Select(d => d.Date));
 
@@ -121,6 +121,9 @@ namespace GalriNex.Infrastructure.Services
                 if (leave.LeaveType == LeaveType.Paternity && employee.Gender == Domain.Enums.Gender.Female)
                     throw new InvalidOperationException("Female employees cannot apply for paternity leave.");
             }
+
+            if (leave.StartDate.Date > leave.EndDate.Date)
+                throw new InvalidOperationException("Leave start date must be before or equal to end date.");
 
             var today = DateTime.Today;
 
@@ -219,8 +222,7 @@ namespace GalriNex.Infrastructure.Services
                     _ => leave.LeaveType.ToString()
                 };
 
-                // The balance check runs at application time only, so several pending requests can
-                // each pass against the same balance before any is approved.
+                // Approval checks the balance again, as several pending requests can each pass here.
                 if (leave.TotalDays > remaining)
                     throw new InvalidOperationException(
                         $"Insufficient {leaveTypeName} leave balance. " +
@@ -238,12 +240,25 @@ namespace GalriNex.Infrastructure.Services
         {
             var leave = await _context.LeaveRecords.FindAsync(leaveId)
                 ?? throw new InvalidOperationException("Leave record not found.");
-            // Approval does not check the current status, so approving the same record twice
-            // deducts its days twice.
+            if (leave.Status != LeaveStatus.Pending)
+                throw new InvalidOperationException("Only pending leave can be approved.");
+            var balance = await GetOrCreateLeaveBalance(leave.EmployeeId, leave.StartDate.Year);
+            var remaining = leave.LeaveType switch
+            {
+                LeaveType.Annual => balance.AnnualBalance,
+                LeaveType.Sick => balance.SickBalance,
+                LeaveType.Maternity => balance.MaternityBalance,
+                LeaveType.Paternity => balance.PaternityBalance,
+                LeaveType.Compassionate => balance.CompassionateBalance,
+                _ => leave.TotalDays
+            };
+            if (leave.TotalDays > remaining)
+                throw new InvalidOperationException(
+                    $"Insufficient {leave.LeaveType} leave balance. " +
+                    $"Requested: {leave.TotalDays} day(s), Remaining: {remaining} day(s).");
             leave.Status = LeaveStatus.Approved;
             leave.ApprovedBy = approvedBy;
             leave.ApprovedDate = DateTime.Now;
-            var balance = await GetOrCreateLeaveBalance(leave.EmployeeId, leave.StartDate.Year);
             // Types with no case here, such as Suspension, Absence and Unpaid, change no balance
             // on approval.
             switch (leave.LeaveType)
@@ -284,6 +299,8 @@ namespace GalriNex.Infrastructure.Services
         {
             var leave = await _context.LeaveRecords.FindAsync(leaveId)
                 ?? throw new InvalidOperationException("Leave record not found.");
+            if (leave.Status != LeaveStatus.Pending)
+                throw new InvalidOperationException("Only pending leave can be rejected.");
             leave.Status = LeaveStatus.Rejected;
             leave.ApprovedBy = rejectedBy;
             leave.RejectionReason = reason;
@@ -344,7 +361,8 @@ namespace GalriNex.Infrastructure.Services
                         .Include(e => e.Company)
                         .FirstOrDefaultAsync(e => e.Id == leave.EmployeeId);
                     var workDaysPerWeek = employee?.Company?.WorkDaysPerWeek ?? 5m;
-                    var holidayDates = (await GetPublicHolidaysAsync(leave.StartDate.Year)).Select(h => h.Date);
+                    var holidayDates = (await GetPublicHolidaysAsync(leave.StartDate.Year))
+                        .Concat(leave.EndDate.Year != leave.StartDate.Year ? await GetPublicHolidaysAsync(leave.EndDate.Year) : []).Select(h => h.Date);
                     // Today counts as not yet taken, so cancelling mid-leave gives back today as
                     // well as every later day of the leave.
                     var lastDayTaken = today.AddDays(-1);
@@ -437,7 +455,8 @@ namespace GalriNex.Infrastructure.Services
 
             // Recalculate total days for the new date range
             var originalDays = leave.TotalDays;
-            var holidaysEnum = await GetPublicHolidaysAsync(newStartDate.Year);
+            var holidaysEnum = (await GetPublicHolidaysAsync(newStartDate.Year))
+                .Concat(newEndDate.Year != newStartDate.Year ? await GetPublicHolidaysAsync(newEndDate.Year) : []);
             var holidays = holidaysEnum.Select(h => h.Date).ToList();
             var workDaysPerWeek = leave.Employee?.Company?.WorkDaysPerWeek ?? 5m;
 

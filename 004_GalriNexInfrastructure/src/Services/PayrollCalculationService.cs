@@ -47,10 +47,9 @@ public class PayrollCalculationService : IPayrollCalculationService
     }
 
     /// <summary>
-    /// Rates are kept on this instance, so this must be called before calculating for a period. If
-    /// any of the first four queries throws, the rest are skipped, and every field keeps whatever
-    /// value it already had: the default or a previous load. If a single row is missing, only its
-    /// own fields keep their values.
+    /// Rates are kept on this instance, so this must be called before calculating for a period. A
+    /// failed query throws. If a single row is missing, only its own fields keep whatever value
+    /// they already had: the default or a previous load.
     /// </summary>
     public async Task LoadRatesForDateAsync(DateTime effectiveDate)
     {
@@ -117,9 +116,9 @@ public class PayrollCalculationService : IPayrollCalculationService
                 _maxPensionContribution = statutory.MaxPensionContribution;
             }
         }
-        catch
+        catch (Exception ex)
         {
-            // If database query fails, keep defaults
+            throw new InvalidOperationException("The statutory rates could not be read.", ex);
         }
 
         try
@@ -128,13 +127,11 @@ public class PayrollCalculationService : IPayrollCalculationService
                 .Where(r => r.IsActive && r.EffectiveFrom <= effectiveDate && (r.EffectiveTo == null || r.EffectiveTo >= effectiveDate))
                 .OrderBy(r => r.Name)
                 .ToListAsync();
-            // Custom rates are loaded separately, so a failure here leaves the statutory rates in
-            // place and only clears the custom list.
             _customStatutoryRates = customRates;
         }
-        catch
+        catch (Exception ex)
         {
-            _customStatutoryRates = new List<CustomStatutoryRate>();
+            throw new InvalidOperationException("The custom statutory rates could not be read.", ex);
         }
     }
 
@@ -358,10 +355,10 @@ public class PayrollCalculationService : IPayrollCalculationService
         // ---- Count unpaid leave days within the days actually worked ----
         // Unpaid leave IS deducted from the pay base for all pay rate types.
         decimal unpaidLeaveDays = 0;
-        // Pending leave is counted as well as approved leave. Only Unpaid and Compassionate leave
-        // and recorded absences reduce pay.
+        // Only approved leave counts. Only Unpaid and Compassionate leave and recorded absences
+        // reduce pay.
         foreach (var leave in employee.LeaveRecords.Where(l =>
-            (l.Status == LeaveStatus.Approved || l.Status == LeaveStatus.Pending) &&
+            l.Status == LeaveStatus.Approved &&
             l.StartDate.Date <= effectiveEnd.Date &&
             l.EndDate.Date >= effectiveStart.Date))
         {

@@ -341,7 +341,7 @@ public class PayrollService : IPayrollService
             foreach (var deduction in oneOffDeductions)
             {
                 deduction.IsActive = false;
-                deduction.UpdatedAt = DateTime.Now;
+                deduction.UpdatedAt = period.ApprovedDate;
                 deduction.UpdatedBy = approvedBy;
             }
         }
@@ -387,13 +387,14 @@ public class PayrollService : IPayrollService
 
         // Reactivate one-off deductions that were auto-deactivated during approval
         var employeeIds = period.PayrollEntries.Select(e => e.EmployeeId).ToList();
-        if (employeeIds.Count > 0)
+        if (employeeIds.Count > 0 && period.Status == PayrollStatus.Approved)
         {
             var deactivatedOneOffs = await _context.EmployeeDeductions
                 .Where(d => employeeIds.Contains(d.EmployeeId)
                     && !d.IsActive
                     && !d.IsRecurring
-                    && d.UpdatedBy == period.ApprovedBy) // only those deactivated during approval
+                    && d.UpdatedBy == period.ApprovedBy
+                    && d.UpdatedAt == period.ApprovedDate) // only those deactivated during this approval
                 .ToListAsync();
 
             foreach (var deduction in deactivatedOneOffs)

@@ -17,22 +17,23 @@ public partial class ReportService : IReportService
         if (company == null) return Array.Empty<byte>();
 
         var monthStart = new DateTime(year, month, 1);
-        // This is midnight at the start of the month's last day, so the overlap test takes any
-        // period starting on or before that day. For month 2 in a leap year it is the 29th.
+        // This is midnight at the start of the month's last day, so the test below takes any
+        // period ending on or before that day. For month 2 in a leap year it is the 29th.
         var monthEnd = monthStart.AddMonths(1).AddDays(-1);
 
-        // Find periods recorded for this month
+        // Find monthly periods recorded for this month
         var periods = await _context.PayrollPeriods
-            .Where(p => p.CompanyId == companyId && p.Year == year && p.Month == month)
+            .Where(p => p.CompanyId == companyId && p.Year == year && p.Month == month && p.PayFrequency == PayFrequency.Monthly)
             .ToListAsync();
 
-        // Also find non-monthly periods that overlap this month
+        // Non-monthly periods are returned in the month they end in, so one that spans two months
+        // is declared once.
         var weeklyPeriods = await _context.PayrollPeriods
             .Where(p => p.CompanyId == companyId && p.PayFrequency != PayFrequency.Monthly
-                && p.StartDate <= monthEnd && p.EndDate >= monthStart
+                && p.EndDate <= monthEnd && p.EndDate >= monthStart
                 && !periods.Select(pp => pp.Id).Contains(p.Id))
             .ToListAsync();
-        // Periods already matched by year and month are excluded from the overlap query, so no
+        // Periods already matched by year and month are excluded from the end-date query, so no
         // period is loaded twice and its entries are not counted twice.
         periods.AddRange(weeklyPeriods);
 
@@ -47,7 +48,7 @@ public partial class ReportService : IReportService
             .Where(e => periodIds.Contains(e.PayrollPeriodId))
             .ToListAsync();
 
-        // An employee paid in several periods that touch the month, such as four weekly runs, is
+        // An employee paid in several periods that end in the month, such as four weekly runs, is
         // merged into one row with summed amounts.
         var summaries = entries
             .GroupBy(e => e.EmployeeId)
@@ -138,8 +139,8 @@ public partial class ReportService : IReportService
         // printed row values.
         var totalErTierI = entries.Sum(e => Math.Round(Math.Min(e.GrossPay, 8000) * 0.06m, 2));
         var totalErTierII = entries.Sum(e => e.GrossPay > 8000 ? Math.Round((Math.Min(e.GrossPay, 108000) - 8000) * 0.06m, 2) : 0m);
-        var totalErNSSF = totalEmpNSSF + entries.Sum(e => e.EmployerNSSF);
-        sb.AppendLine($"{"TOTAL",-50}{totalTierI,12:N2}{totalTierII,12:N2}{totalEmpNSSF,12:N2}{totalErTierI,12:N2}{totalErTierII,12:N2}{entries.Sum(e => e.EmployerNSSF),12:N2}{totalErNSSF,14:N2}");
+        var totalErNSSF = totalEmpNSSF + totalErTierI + totalErTierII;
+        sb.AppendLine($"{"TOTAL",-50}{totalTierI,12:N2}{totalTierII,12:N2}{totalEmpNSSF,12:N2}{totalErTierI,12:N2}{totalErTierII,12:N2}{totalErTierI + totalErTierII,12:N2}{totalErNSSF,14:N2}");
         sb.AppendLine();
         sb.AppendLine($"  Tier I:  6% of first KES 8,000 (Employee + Employer)");
         sb.AppendLine($"  Tier II: 6% of KES 8,001 - 108,000 (Employee + Employer)");

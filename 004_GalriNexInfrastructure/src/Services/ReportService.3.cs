@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using GalriNex.Application.Interfaces;
 using GalriNex.Infrastructure.Data;
+using System.Globalization;
 using System.Text;
 
 namespace GalriNex.Infrastructure.Services;
@@ -32,11 +33,14 @@ public partial class ReportService : IReportService
         foreach (var entry in entries)
         {
             var emp = entry.Employee;
-            // Fields are joined with bare commas and never quoted, so a comma in a name or bank
-            // field shifts the columns for that row. The reference has the form SAL-YYYYMM-number,
-            // e.g. year 2024, month 3, employee E042 gives SAL-202403-E042.
-            sb.AppendLine($"{emp.BankCode},{emp.BranchCode},{emp.BankAccountNumber},{emp.FirstName} {emp.LastName},{entry.NetPay:F2},SAL-{period.Year}{period.Month:D2}-{emp.EmployeeNumber}");
+            // A field holding a comma, quote or line break is quoted, and the amount always has a
+            // '.' decimal point. The reference has the form SAL-YYYYMM-number, e.g. year 2024,
+            // month 3, employee E042 gives SAL-202403-E042.
+            sb.AppendLine($"{Csv(emp.BankCode)},{Csv(emp.BranchCode)},{Csv(emp.BankAccountNumber)},{Csv($"{emp.FirstName} {emp.LastName}")},{entry.NetPay.ToString("F2", CultureInfo.InvariantCulture)},{Csv($"SAL-{period.Year}{period.Month:D2}-{emp.EmployeeNumber}")}");
         }
+
+        static string? Csv(string? field) =>
+            field != null && field.IndexOfAny([',', '"', '\r', '\n']) >= 0 ? $"\"{field.Replace("\"", "\"\"")}\"" : field;
 
         return Encoding.UTF8.GetBytes(sb.ToString());
     }

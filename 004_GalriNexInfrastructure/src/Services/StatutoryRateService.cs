@@ -29,11 +29,9 @@ public class StatutoryRateService : IStatutoryRateService
                 .OrderByDescending(s => s.EffectiveFrom)
                 .FirstOrDefaultAsync();
         }
-        catch 
+        catch (Exception ex)
         {
-            // Any query failure yields null, the same as when no version covers the date, so
-            // callers cannot tell the two apart.
-            return null; 
+            throw new InvalidOperationException("The effective statutory settings could not be read.", ex);
         }
     }
 
@@ -98,7 +96,7 @@ public class StatutoryRateService : IStatutoryRateService
                 .OrderByDescending(r => r.EffectiveFrom)
                 .FirstOrDefaultAsync();
         }
-        catch { return null; }
+        catch (Exception ex) { throw new InvalidOperationException("The effective NSSF rate could not be read.", ex); }
     }
 
     public async Task<IEnumerable<NSSFRate>> GetAllNSSFRatesAsync()
@@ -151,7 +149,7 @@ public class StatutoryRateService : IStatutoryRateService
                 .OrderByDescending(r => r.EffectiveFrom)
                 .FirstOrDefaultAsync();
         }
-        catch { return null; }
+        catch (Exception ex) { throw new InvalidOperationException("The effective SHIF rate could not be read.", ex); }
     }
 
     public async Task<IEnumerable<SHIFRate>> GetAllSHIFRatesAsync()
@@ -205,7 +203,7 @@ public class StatutoryRateService : IStatutoryRateService
                 .OrderByDescending(t => t.EffectiveFrom)
                 .FirstOrDefaultAsync();
         }
-        catch { return null; }
+        catch (Exception ex) { throw new InvalidOperationException("The effective tax table could not be read.", ex); }
     }
 
     public async Task<IEnumerable<TaxTable>> GetAllTaxTablesAsync()
@@ -284,7 +282,7 @@ public class StatutoryRateService : IStatutoryRateService
                 .OrderBy(r => r.Name)
                 .ToListAsync();
         }
-        catch { return Enumerable.Empty<CustomStatutoryRate>(); }
+        catch (Exception ex) { throw new InvalidOperationException("The effective custom rates could not be read.", ex); }
     }
 
     public async Task<IEnumerable<CustomStatutoryRate>> GetAllCustomRatesAsync()
