@@ -311,6 +311,9 @@ public partial class EmployeeListViewModel : ObservableObject
         EditPayFrequency = PayFrequency.Monthly;
         EditPayRateType = PayRateType.Monthly;
         EditTaxResidency = TaxResidency.Resident;
+        EditGender = Gender.Male;
+        EditMaritalStatus = MaritalStatus.Single;
+        EditDisabilityStatus = DisabilityStatus.None;
     }
 
     [RelayCommand]
@@ -367,9 +370,9 @@ public partial class EmployeeListViewModel : ObservableObject
         if (EditPayRateType == PayRateType.Hourly && EditHourlyRate <= 0)
             errors.Add("Hourly Rate must be greater than zero for hourly-rate employees.");
 
-        // The birth date must be strictly before the date 16 years ago today, so someone turning
-        // 16 today is still rejected.
-        if (EditDateOfBirth >= DateTime.Today.AddYears(-16))
+        // The birth date must be on or before the date 16 years ago today, so someone turning 16
+        // today is accepted.
+        if (EditDateOfBirth > DateTime.Today.AddYears(-16))
             errors.Add("Employee must be at least 16 years old.");
 
         // Joining up to 30 days ahead is allowed; one day more is rejected.
@@ -652,21 +655,28 @@ public partial class EmployeeListViewModel : ObservableObject
             // Header order must match the field order in each data row below.
             csv.AppendLine("Employee Number,First Name,Middle Name,Last Name,National ID,KRA PIN,NSSF,SHIF,Department,Designation,Date of Joining,Employment Type,Status,Basic Salary,Housing Allowance,Transport Allowance,Medical Allowance,Other Allowances,Payment Method,Bank Name,Account Number,Phone,Email");
 
+            // A double quote inside a text field is doubled, so it does not end the quoted field.
+            static string Esc(string? s) => s?.Replace("\"", "\"\"") ?? "";
             foreach (var emp in Employees)
             {
                 // Text fields are wrapped in quotes so commas inside them stay in one column;
                 // numeric fields are written unquoted.
                 csv.AppendLine(
-                    $"\"{emp.EmployeeNumber}\",\"{emp.FirstName}\",\"{emp.MiddleName}\",\"{emp.LastName}\"," +
-                    $"\"{emp.NationalId}\",\"{emp.KRAPin}\",\"{emp.NSSFNumber}\",\"{emp.SHIFNumber}\"," +
-                    $"\"{emp.Department?.Name}\",\"{emp.Designation?.Title}\"," +
+                    $"\"{Esc(emp.EmployeeNumber)}\",\"{Esc(emp.FirstName)}\",\"{Esc(emp.MiddleName)}\",\"{Esc(emp.LastName)}\"," +
+                    $"\"{Esc(emp.NationalId)}\",\"{Esc(emp.KRAPin)}\",\"{Esc(emp.NSSFNumber)}\",\"{Esc(emp.SHIFNumber)}\"," +
+                    $"\"{Esc(emp.Department?.Name)}\",\"{Esc(emp.Designation?.Title)}\"," +
                     $"\"{emp.DateOfJoining:dd/MM/yyyy}\",\"{emp.EmploymentType}\",\"{emp.EmploymentStatus}\"," +
                     $"{emp.BasicSalary},{emp.HousingAllowance ?? 0},{emp.TransportAllowance ?? 0},{emp.MedicalAllowance ?? 0},{emp.OtherAllowances ?? 0}," +
-                    $"\"{emp.PaymentMethod}\",\"{emp.BankName}\",\"{emp.BankAccountNumber}\",\"{emp.Phone}\",\"{emp.Email}\"");
+                    $"\"{emp.PaymentMethod}\",\"{Esc(emp.BankName)}\",\"{Esc(emp.BankAccountNumber)}\",\"{Esc(emp.Phone)}\",\"{Esc(emp.Email)}\"");
             }
 
             // WriteAllTextAsync overwrites any existing file at the chosen path.
-            await System.IO.File.WriteAllTextAsync(dialog.FileName, csv.ToString());
+            try { await System.IO.File.WriteAllTextAsync(dialog.FileName, csv.ToString()); }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show($"Error exporting employees: {ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             await _auditService.LogAsync(
                 _companyIdHolder.CurrentUserName, AuditAction.Export, "Employee", null,
