@@ -263,27 +263,53 @@ public partial class LeaveViewModel : ObservableObject
     private async Task ApproveLeave()
     {
         if (SelectedLeave == null) return;
-        await _leaveService.ApproveLeaveAsync(SelectedLeave.Id, _companyIdHolder.CurrentUserName);
+        try
+        {
+            await _leaveService.ApproveLeaveAsync(SelectedLeave.Id, _companyIdHolder.CurrentUserName);
 
-        // The audit entry is written only after the approval call returns. If that call throws,
-        // nothing is logged.
-        await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Approve,
-            "LeaveRecord", SelectedLeave.Id, $"Approved leave record ID {SelectedLeave.Id}.");
+            // The audit entry is written only after the approval call returns. If that call throws,
+            // nothing is logged.
+            await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Approve,
+                "LeaveRecord", SelectedLeave.Id, $"Approved leave record ID {SelectedLeave.Id}.");
 
-        await Load();
+            await Load();
+        }
+        catch (InvalidOperationException ex)
+        {
+            System.Windows.MessageBox.Show(ex.Message, "Approval Error",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show(ex.Message, "Error",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+        }
     }
 
     [RelayCommand]
     private async Task RejectLeave()
     {
         if (SelectedLeave == null) return;
-        await _leaveService.RejectLeaveAsync(SelectedLeave.Id, _companyIdHolder.CurrentUserName, "Rejected by admin");
+        try
+        {
+            await _leaveService.RejectLeaveAsync(SelectedLeave.Id, _companyIdHolder.CurrentUserName, "Rejected by admin");
 
-        // Rejections are logged with AuditAction.Update.
-        await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Update,
-            "LeaveRecord", SelectedLeave.Id, $"Rejected leave record ID {SelectedLeave.Id}.");
+            // Rejections are logged with AuditAction.Update.
+            await _auditService.LogAsync(_companyIdHolder.CurrentUserName, AuditAction.Update,
+                "LeaveRecord", SelectedLeave.Id, $"Rejected leave record ID {SelectedLeave.Id}.");
 
-        await Load();
+            await Load();
+        }
+        catch (InvalidOperationException ex)
+        {
+            System.Windows.MessageBox.Show(ex.Message, "Rejection Error",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+        }
+        catch (Exception ex)
+        {
+            System.Windows.MessageBox.Show(ex.Message, "Error",
+                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+        }
     }
 
     /// <summary>
@@ -433,6 +459,8 @@ public partial class LeaveViewModel : ObservableObject
 
         try
         {
+            // Emptied first, so a failed load does not leave the previous employee's balance shown.
+            SelectedEmployeeBalance = null;
             // Initialising before the read ensures a balance row exists for the current year.
             // Without it, the read could return nothing for a new year.
             await _leaveService.InitializeLeaveBalanceAsync(SelectedEmployeeId, DateTime.Today.Year);
