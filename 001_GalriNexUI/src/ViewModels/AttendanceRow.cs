@@ -16,6 +16,10 @@ namespace GalriNex.UI.ViewModels
         public PayRateType PayRateType  { get; set; }
         public decimal   DailyRate      { get; set; }
         public decimal   HourlyRate     { get; set; }
+        /// <summary>
+        /// True when the period already holds an attendance record for this employee.
+        /// </summary>
+        public bool      HasSavedRecord { get; set; }
 
         /// <summary>
         /// SetProperty raises a change notification only when the new value differs from the stored

@@ -23,14 +23,15 @@ public partial class PayrollViewModel : ObservableObject
     // Create period form fields
     [ObservableProperty] private int _newPayrollYear = DateTime.Now.Year;
     [ObservableProperty] private int _newPayrollMonth = DateTime.Now.Month;
-    [ObservableProperty] private int _newPayrollWeek = GetCurrentIsoWeek();
+    [ObservableProperty] private int _newPayrollWeek = GetCurrentWeek();
     [ObservableProperty] private PayFrequency _newPayFrequency = PayFrequency.Monthly;
 
-    private static int GetCurrentIsoWeek()
+    private static int GetCurrentWeek()
     {
-        // ISO 8601 week numbering runs from 1 to 53, with weeks starting on Monday, so early
-        // January can still belong to week 52 or 53 of the previous year.
-        return System.Globalization.ISOWeek.GetWeekOfYear(DateTime.Today);
+        // Numbered as CreatePayrollPeriodAsync counts weeks of the calendar year sent with it:
+        // week 1 holds January 1 and each later week starts on a Monday.
+        return System.Globalization.CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(DateTime.Today,
+            System.Globalization.CalendarWeekRule.FirstDay, DayOfWeek.Monday);
     }
 
     // Payslip viewer
@@ -85,7 +86,7 @@ public partial class PayrollViewModel : ObservableObject
         try
         {
             IsLoading = true;
-            // Monthly periods carry no week number. Weekly periods send the ISO week taken from
+            // Monthly periods carry no week number. Weekly periods send the week number taken from
             // the form.
             int? week = NewPayFrequency == PayFrequency.Monthly ? null : NewPayrollWeek;
             var period = await _payrollService.CreatePayrollPeriodAsync(_getCompanyId(), NewPayrollYear, NewPayrollMonth, NewPayFrequency, week);
@@ -438,6 +439,7 @@ public partial class PayrollViewModel : ObservableObject
                     PayRateType = emp.PayRateType,
                     DailyRate = emp.DailyRate ?? 0,
                     HourlyRate = emp.HourlyRate ?? 0,
+                    HasSavedRecord = rec != null,
                     DaysWorked = rec?.DaysWorked ?? 0,
                     HoursWorked = rec?.HoursWorked ?? 0,
                     Notes = rec?.Notes ?? string.Empty
@@ -470,9 +472,9 @@ public partial class PayrollViewModel : ObservableObject
             IsLoading = true;
             foreach (var row in AttendanceRows)
             {
-                // Rows where both days and hours are 0 are skipped, so clearing a row to zero does
-                // not overwrite a record that was saved earlier.
-                if (row.DaysWorked > 0 || row.HoursWorked > 0)
+                // Rows where both days and hours are 0 are skipped unless a record was saved
+                // earlier, so a row corrected to zero overwrites that record.
+                if (row.DaysWorked > 0 || row.HoursWorked > 0 || row.HasSavedRecord)
                 {
                     await _payrollService.SaveAttendanceRecordAsync(new AttendanceRecord
                     {
@@ -485,9 +487,9 @@ public partial class PayrollViewModel : ObservableObject
                 }
             }
             IsEditingAttendance = false;
-            // This count matches the skip rule above: only rows with days or hours above zero are
-            // counted as saved.
-            SetStatus($"Attendance saved for {AttendanceRows.Count(r => r.DaysWorked > 0 || r.HoursWorked > 0)} employee(s).");
+            // This count matches the skip rule above: only rows with days or hours above zero, or
+            // with an earlier record, are counted as saved.
+            SetStatus($"Attendance saved for {AttendanceRows.Count(r => r.DaysWorked > 0 || r.HoursWorked > 0 || r.HasSavedRecord)} employee(s).");
         }
         catch (Exception ex)
         {
