@@ -81,8 +81,8 @@ public partial class DashboardViewModel : ObservableObject
             // Build payroll trend series
             if (data.MonthlyTrends.Any())
             {
-                // Both this and the axes below are replaced only when trend data exists, so an
-                // empty result keeps whatever chart a previous load drew.
+                // Both this and the axes below are built only when trend data exists; an empty
+                // result clears them below, so no chart from a previous load stays.
                 PayrollTrendSeries = new ISeries[]
                 {
                     new LineSeries<decimal>
@@ -138,6 +138,12 @@ public partial class DashboardViewModel : ObservableObject
                     }
                 };
             }
+            else
+            {
+                PayrollTrendSeries = Array.Empty<ISeries>();
+                PayrollTrendXAxes = Array.Empty<Axis>();
+                PayrollTrendYAxes = Array.Empty<Axis>();
+            }
 
             // Department pie chart
             if (data.DepartmentBreakdown.Any())
@@ -155,6 +161,8 @@ public partial class DashboardViewModel : ObservableObject
                     })
                     .ToArray();
             }
+            else
+                DepartmentSeries = Array.Empty<ISeries>();
         }
         catch (Exception)
         {
