@@ -189,10 +189,12 @@ public partial class ReportsViewModel : ObservableObject
                     // the "No Data" message rather than an error.
                     if (SelectedReportType.EndsWith(CustomRateReportSuffix)
                         && SelectedReportType.Length > CustomRateReportSuffix.Length
+                        && !BaseReportTypes.Contains(SelectedReportType)
                         && SelectedPeriod is not null)
                     {
-                        // Strips only the trailing suffix, so "SHIF Report" would give "SHIF", but
-                        // that name is caught by the fixed SHIF case above and never reaches here.
+                        // Strips only the trailing suffix. Fixed types such as "SHIF Report" or a
+                        // "Variance Report" without a compare period are kept out by the check on
+                        // BaseReportTypes above.
                         // The length check keeps a bare " Report" from producing an empty rate
                         // name.
                         var rateName = SelectedReportType[..^CustomRateReportSuffix.Length];
@@ -258,16 +260,24 @@ public partial class ReportsViewModel : ObservableObject
                 contentToWrite = ReportContent;
             }
 
-            // A write or audit failure is not caught here. It propagates out of the async command.
-            await File.WriteAllTextAsync(dialog.FileName, contentToWrite);
-            await _auditService.LogAsync(
-                _companyIdHolder.CurrentUserName,
-                AuditAction.Export,
-                "Report",
-                null,
-                $"Exported report '{SelectedReportType}' to {dialog.FileName}.");
-            MessageBox.Show($"Report exported successfully.", "Success",
-                MessageBoxButton.OK, MessageBoxImage.Information);
+            // A write or audit failure is shown as an error, and no success message follows.
+            try
+            {
+                await File.WriteAllTextAsync(dialog.FileName, contentToWrite);
+                await _auditService.LogAsync(
+                    _companyIdHolder.CurrentUserName,
+                    AuditAction.Export,
+                    "Report",
+                    null,
+                    $"Exported report '{SelectedReportType}' to {dialog.FileName}.");
+                MessageBox.Show($"Report exported successfully.", "Success",
+                    MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error exporting report: {ex.Message}", "Error",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 
