@@ -133,12 +133,12 @@ public partial class LoanViewModel : ObservableObject
                 return;
             }
 
-            // The reference combines today's date and the employee id, so two loans for one
-            // employee on the same day share a reference.
+            // The reference combines the date and time to the second with the employee id, so two
+            // loans for one employee on the same day get different references.
             var loan = new Loan
             {
                 EmployeeId = LoanEmployeeId,
-                LoanReference = $"LN-{DateTime.Now:yyyyMMdd}-{LoanEmployeeId}",
+                LoanReference = $"LN-{DateTime.Now:yyyyMMddHHmmss}-{LoanEmployeeId}",
                 LoanType = LoanType,
                 PrincipalAmount = LoanPrincipal,
                 InterestRate = LoanInterestRate,

@@ -698,9 +698,9 @@ public partial class SetupViewModel : ObservableObject
         {
             var last = TaxBands[^1];
             // A new band starts one unit above the last band's upper limit; with an open-ended
-            // last band (no upper limit) it starts at 1. For example, a last band ending at 24000
-            // gives a new band starting at 24001.
-            lower = (last.UpperLimit ?? 0) + 1;
+            // last band (no upper limit) it starts one unit above that band's lower limit. For
+            // example, a last band ending at 24000 gives a new band starting at 24001.
+            lower = (last.UpperLimit ?? last.LowerLimit) + 1;
         }
         TaxBands.Add(new TaxBandRow { LowerLimit = lower, Rate = 0 });
     }
