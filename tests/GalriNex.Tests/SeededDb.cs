@@ -88,7 +88,9 @@ public sealed class SeededDb : IDisposable
     public void Dispose()
     {
         Services.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        // Only this file's pool: clearing every pool would close another test's idle connection,
+        // whose checkpoint can fall between the main file and -wal copies of a backup.
+        Microsoft.Data.Sqlite.SqliteConnection.ClearPool(new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={DbPath}"));
         try { Directory.Delete(Folder, true); } catch (IOException) { }
     }
 }
