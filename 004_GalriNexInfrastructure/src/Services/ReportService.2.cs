@@ -30,11 +30,10 @@ public partial class ReportService : IReportService
         // is declared once.
         var weeklyPeriods = await _context.PayrollPeriods
             .Where(p => p.CompanyId == companyId && p.PayFrequency != PayFrequency.Monthly
-                && p.EndDate <= monthEnd && p.EndDate >= monthStart
-                && !periods.Select(pp => pp.Id).Contains(p.Id))
+                && p.EndDate <= monthEnd && p.EndDate >= monthStart)
             .ToListAsync();
-        // Periods already matched by year and month are excluded from the end-date query, so no
-        // period is loaded twice and its entries are not counted twice.
+        // The two queries take different frequencies, so no period is loaded twice and its entries
+        // are not counted twice.
         periods.AddRange(weeklyPeriods);
 
         // There are no periods for the month, so the result is an empty file instead of a report
