@@ -1,5 +1,3 @@
-using GalriNex.Domain.Enums;
-
 namespace GalriNex.Domain.Entities;
 
 public class BankBranch : BaseEntity
