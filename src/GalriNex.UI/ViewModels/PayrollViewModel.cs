@@ -329,10 +329,10 @@ public partial class PayrollViewModel : ObservableObject
         IsLoading = true;
         try
         {
-            var pdfBytes = await _reportService.GenerateAllPayslipsAsync(SelectedPeriod.Id);
+            var payslipBytes = await _reportService.GenerateAllPayslipsAsync(SelectedPeriod.Id);
             // An empty result means there are no entries for the period, typically because it has
             // not been processed yet.
-            if (pdfBytes.Length == 0)
+            if (payslipBytes.Length == 0)
             {
                 System.Windows.MessageBox.Show("No payslips available for this period. Process payroll first.", "No Data", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 return;
@@ -340,7 +340,7 @@ public partial class PayrollViewModel : ObservableObject
 
             // The report bytes are decoded as UTF-8 plain text and printed as monospaced lines,
             // not rendered as a PDF document.
-            var content = System.Text.Encoding.UTF8.GetString(pdfBytes);
+            var content = System.Text.Encoding.UTF8.GetString(payslipBytes);
             var printDialog = new System.Windows.Controls.PrintDialog();
             if (printDialog.ShowDialog() == true)
             {
@@ -360,17 +360,17 @@ public partial class PayrollViewModel : ObservableObject
                 // example, a printable width of 816 gives a content width of 736, and a widest
                 // line of 100 chars gives 736 / (100 * 0.6) ≈ 12.27. The ratio is an estimate of a
                 // Consolas glyph's width relative to its font size.
-                double fs = contentWidth / (maxLen * monospaceCharRatio);
+                double fontSize = contentWidth / (maxLen * monospaceCharRatio);
                 // The font size is capped at 12 so short reports do not print oversized, and
                 // floored at 5 so very wide lines stay legible. At the floor, long lines may wrap
                 // or run past the margin.
-                fs = Math.Min(fs, 12);
-                fs = Math.Max(fs, 5);
+                fontSize = Math.Min(fontSize, 12);
+                fontSize = Math.Max(fontSize, 5);
 
                 var doc = new System.Windows.Documents.FlowDocument
                 {
                     FontFamily = new System.Windows.Media.FontFamily("Consolas"),
-                    FontSize = fs,
+                    FontSize = fontSize,
                     PagePadding = new System.Windows.Thickness(margin, 30, margin, 30),
                     PageWidth = printableWidth,
                     PageHeight = printableHeight,
@@ -381,7 +381,7 @@ public partial class PayrollViewModel : ObservableObject
                     var para = new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(line.TrimEnd()))
                     {
                         Margin = new System.Windows.Thickness(0),
-                        LineHeight = fs * 1.2
+                        LineHeight = fontSize * 1.2
                     };
                     doc.Blocks.Add(para);
                 }
