@@ -15,7 +15,7 @@ public partial class PayrollView : UserControl
     /// Columns this view inserted for deduction item names, kept so they can be removed without
     /// touching the columns declared in XAML.
     /// </summary>
-    private readonly List<DataGridColumn> _customStatutoryColumns = new();
+    private readonly List<DataGridColumn> _customDeductionColumns = new();
     /// <summary>
     /// One shared converter instance; each column passes its own header as the converter parameter.
     /// </summary>
@@ -51,17 +51,17 @@ public partial class PayrollView : UserControl
         // are dropped at once.
         if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
         {
-            foreach (var col in _customStatutoryColumns)
+            foreach (var col in _customDeductionColumns)
             {
                 EntriesDataGrid.Columns.Remove(col);
             }
-            _customStatutoryColumns.Clear();
+            _customDeductionColumns.Clear();
         }
         else if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
         {
             // Only the first Add after a reset schedules a rebuild, and Background priority lets
             // the rest of the batch arrive before the columns are computed.
-            if (_customStatutoryColumns.Count == 0)
+            if (_customDeductionColumns.Count == 0)
             {
                 Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(RefreshCustomColumns));
             }
@@ -75,11 +75,11 @@ public partial class PayrollView : UserControl
     private void RefreshCustomColumns()
     {
         
-        foreach (var col in _customStatutoryColumns)
+        foreach (var col in _customDeductionColumns)
         {
             EntriesDataGrid.Columns.Remove(col);
         }
-        _customStatutoryColumns.Clear();
+        _customDeductionColumns.Clear();
 
         if (DataContext is not PayrollViewModel vm) return;
 
@@ -126,7 +126,7 @@ public partial class PayrollView : UserControl
             column.CellTemplate = new DataTemplate { VisualTree = factory };
 
             EntriesDataGrid.Columns.Insert(insertIndex, column);
-            _customStatutoryColumns.Add(column);
+            _customDeductionColumns.Add(column);
             // Advancing the index keeps the inserted columns in sorted order.
             insertIndex++;
         }
