@@ -20,7 +20,7 @@ public partial class UserManagementViewModel : ObservableObject
     [ObservableProperty]
     private bool _isLoading;
 
-    // ?? Create User ??
+    // ── Create User ──
     [ObservableProperty]
     private bool _isCreating;
 
@@ -46,7 +46,7 @@ public partial class UserManagementViewModel : ObservableObject
 
     public ObservableCollection<AppUser> Users { get; } = new();
 
-    // ?? User Actions ??
+    // ── User Actions ──
     [ObservableProperty]
     private AppUser? _selectedUser;
 
@@ -62,13 +62,13 @@ public partial class UserManagementViewModel : ObservableObject
     [ObservableProperty]
     private UserRole _selectedRole;
 
-    // ?? Role Permissions ??
+    // ── Role Permissions ──
     public ObservableCollection<RolePermissionItem> PermissionItems { get; } = new();
 
     [ObservableProperty]
     private bool _isEditingPermissions;
 
-    // ?? Audit Trail ??
+    // ── Audit Trail ──
     [ObservableProperty]
     private bool _isViewingAudit;
 
@@ -95,7 +95,7 @@ public partial class UserManagementViewModel : ObservableObject
         _getCompanyId = getCompanyId;
     }
 
-    // ?? Load Users ??
+    // ── Load Users ──
 
     [RelayCommand]
     private async Task Load()
@@ -118,7 +118,7 @@ public partial class UserManagementViewModel : ObservableObject
         }
     }
 
-    // ?? Create User ??
+    // ── Create User ──
 
     [RelayCommand]
     private void ShowCreateUser()
@@ -170,7 +170,7 @@ public partial class UserManagementViewModel : ObservableObject
         }
     }
 
-    // ?? User Actions ??
+    // ── User Actions ──
 
     [RelayCommand]
     private async Task LockUser()
@@ -291,7 +291,7 @@ public partial class UserManagementViewModel : ObservableObject
         }
     }
 
-    // ?? Role Permissions ??
+    // ── Role Permissions ──
 
     [RelayCommand]
     private async Task ShowEditPermissions()
@@ -354,7 +354,7 @@ public partial class UserManagementViewModel : ObservableObject
         }
     }
 
-    // ?? Audit Trail ??
+    // ── Audit Trail ──
 
     [RelayCommand]
     private void ShowAuditTrail() => IsViewingAudit = true;
