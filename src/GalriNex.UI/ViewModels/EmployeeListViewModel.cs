@@ -247,8 +247,8 @@ public partial class EmployeeListViewModel : ObservableObject
 
             Designations.Clear();
             // Designations are filtered by activity only, not by company.
-            var degs = await _context.Designations.Where(d => d.IsActive).ToListAsync();
-            foreach (var d in degs)
+            var designations = await _context.Designations.Where(d => d.IsActive).ToListAsync();
+            foreach (var d in designations)
                 Designations.Add(d);
         }
         catch (Exception ex)
@@ -468,13 +468,13 @@ public partial class EmployeeListViewModel : ObservableObject
                     employee.UpdatedBy = _companyIdHolder.CurrentUserName;
 
                     // Sync allowances: deactivate removed, update existing, add new
-                    var existingAllowanceIds = employee.Allowances.ToList();
+                    var existingAllowances = employee.Allowances.ToList();
                     // Rows with an Id above zero come from stored allowances; rows with Id 0 were
                     // added in this session.
                     var editAllowanceIds = EditAllowances.Where(r => r.Id > 0).Select(r => r.Id).ToHashSet();
 
                     // Mark removed allowances as inactive
-                    foreach (var a in existingAllowanceIds.Where(a => !editAllowanceIds.Contains(a.Id)))
+                    foreach (var a in existingAllowances.Where(a => !editAllowanceIds.Contains(a.Id)))
                     {
                         a.IsActive = false;
                         a.UpdatedAt = DateTime.Now;
@@ -487,7 +487,7 @@ public partial class EmployeeListViewModel : ObservableObject
                         // without error.
                         if (row.Id > 0)
                         {
-                            var existing = existingAllowanceIds.FirstOrDefault(a => a.Id == row.Id);
+                            var existing = existingAllowances.FirstOrDefault(a => a.Id == row.Id);
                             if (existing != null)
                             {
                                 existing.AllowanceType = row.AllowanceType;
