@@ -338,8 +338,8 @@ public partial class SetupViewModel : ObservableObject
     private async Task DeleteDesignation()
     {
         if (SelectedDesignation is null) return;
-        var has = await _context.Employees.AnyAsync(e => e.DesignationId == SelectedDesignation.Id);
-        if (has) { MessageBox.Show("Cannot delete a designation that has employees.", "Error", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
+        var hasEmployees = await _context.Employees.AnyAsync(e => e.DesignationId == SelectedDesignation.Id);
+        if (hasEmployees) { MessageBox.Show("Cannot delete a designation that has employees.", "Error", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
         _context.Designations.Remove(SelectedDesignation);
         await _context.SaveChangesAsync();
         await Load();
