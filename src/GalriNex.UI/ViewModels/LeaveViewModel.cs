@@ -464,8 +464,7 @@ public partial class LeaveViewModel : ObservableObject
             // Initialising before the read ensures a balance row exists for the current year.
             // Without it, the read could return nothing for a new year.
             await _leaveService.InitializeLeaveBalanceAsync(SelectedEmployeeId, DateTime.Today.Year);
-            var balance = await _leaveService.GetLeaveBalanceAsync(SelectedEmployeeId, DateTime.Today.Year);
-            SelectedEmployeeBalance = balance;
+            SelectedEmployeeBalance = await _leaveService.GetLeaveBalanceAsync(SelectedEmployeeId, DateTime.Today.Year);
         }
         catch (InvalidOperationException ex)
         {
