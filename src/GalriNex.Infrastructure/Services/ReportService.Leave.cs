@@ -187,10 +187,10 @@ public partial class ReportService : IReportService
             sb.Append($"{lt,-18}");
             foreach (var s in statuses)
             {
-                // Despite the name, this sums TotalDays rather than counting records, so each cell
+                // This sums TotalDays rather than counting records, so each cell
                 // shows days.
-                var count = typeRecords.Where(l => l.Status == s).Sum(l => l.TotalDays);
-                sb.Append(count > 0 ? $"{count,12}" : $"{"—",12}");
+                var days = typeRecords.Where(l => l.Status == s).Sum(l => l.TotalDays);
+                sb.Append(days > 0 ? $"{days,12}" : $"{"—",12}");
             }
             sb.AppendLine($"{typeRecords.Sum(l => l.TotalDays),12}");
         }
@@ -199,8 +199,8 @@ public partial class ReportService : IReportService
         sb.Append($"{"ALL TYPES",-18}");
         foreach (var s in statuses)
         {
-            var count = records.Where(l => l.Status == s).Sum(l => l.TotalDays);
-            sb.Append(count > 0 ? $"{count,12}" : $"{"—",12}");
+            var days = records.Where(l => l.Status == s).Sum(l => l.TotalDays);
+            sb.Append(days > 0 ? $"{days,12}" : $"{"—",12}");
         }
         sb.AppendLine($"{records.Sum(l => l.TotalDays),12}");
         sb.AppendLine();

@@ -28,13 +28,13 @@ public partial class ReportService : IReportService
 
         // Non-monthly periods are returned in the month they end in, so one that spans two months
         // is declared once.
-        var weeklyPeriods = await _context.PayrollPeriods
+        var nonMonthlyPeriods = await _context.PayrollPeriods
             .Where(p => p.CompanyId == companyId && p.PayFrequency != PayFrequency.Monthly
                 && p.EndDate <= monthEnd && p.EndDate >= monthStart)
             .ToListAsync();
         // The two queries take different frequencies, so no period is loaded twice and its entries
         // are not counted twice.
-        periods.AddRange(weeklyPeriods);
+        periods.AddRange(nonMonthlyPeriods);
 
         // There are no periods for the month, so the result is an empty file instead of a report
         // with only headers.

@@ -94,10 +94,10 @@ public partial class ReportService : IReportService
         
         // The rule line is at least 212 characters, the width of the fixed header with the Net Pay
         // column (198 + 14), and grows by 13 for each deduction name, e.g. 3 names give 251.
-        var headerLine = Math.Max(headerStr.Length, 212);
-        sb.AppendLine(new string('=', headerLine));
+        var ruleWidth = Math.Max(headerStr.Length, 212);
+        sb.AppendLine(new string('=', ruleWidth));
         sb.AppendLine(headerStr.ToString());
-        sb.AppendLine(new string('-', headerLine));
+        sb.AppendLine(new string('-', ruleWidth));
 
         foreach (var entry in entries)
         {
@@ -121,7 +121,7 @@ public partial class ReportService : IReportService
             sb.AppendLine(rowStr.ToString());
         }
 
-        sb.AppendLine(new string('=', headerLine));
+        sb.AppendLine(new string('=', ruleWidth));
         
         var footerStr = new StringBuilder();
         // "TOTALS" is padded to 71, the summed widths of the No, Emp #, Name and Department
