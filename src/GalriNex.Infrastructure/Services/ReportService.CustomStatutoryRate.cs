@@ -56,12 +56,12 @@ public partial class ReportService : IReportService
                 sb.AppendLine($"{entry.Employee.EmployeeNumber,-10}{entry.Employee.FirstName + " " + entry.Employee.LastName,-30}{entry.Employee.NationalId,-15}{empAmt,14:N2}{erAmt,14:N2}{empAmt + erAmt,14:N2}");
             }
 
-            var tEmp = entries.SelectMany(e => e.Details.Where(d => d.Category == "Deduction" && d.ItemName == rateName)).Sum(d => d.Amount);
-            var tEr = entries.SelectMany(e => e.Details.Where(d => d.Category == "Employer" && d.ItemName == rateName)).Sum(d => d.Amount);
+            var totalEmpAmt = entries.SelectMany(e => e.Details.Where(d => d.Category == "Deduction" && d.ItemName == rateName)).Sum(d => d.Amount);
+            var totalErAmt = entries.SelectMany(e => e.Details.Where(d => d.Category == "Employer" && d.ItemName == rateName)).Sum(d => d.Amount);
             sb.AppendLine(new string('=', 100));
             // The label is padded to 55, the sum of the 10, 30 and 15 column widths, so each total
             // lines up under its amount column.
-            sb.AppendLine($"{"TOTAL",-55}{tEmp,14:N2}{tEr,14:N2}{tEmp + tEr,14:N2}");
+            sb.AppendLine($"{"TOTAL",-55}{totalEmpAmt,14:N2}{totalErAmt,14:N2}{totalEmpAmt + totalErAmt,14:N2}");
         }
         else
         {

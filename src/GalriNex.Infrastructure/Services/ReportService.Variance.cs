@@ -51,9 +51,9 @@ public partial class ReportService : IReportService
         AppendLine("Total HELB", entries1.Sum(e => e.HELBDeduction), entries2.Sum(e => e.HELBDeduction));
         
         // Compare Deductions
-        var distinctDetails = entries1.Concat(entries2).SelectMany(e => e.Details.Where(d => d.Category == "Deduction" || d.Category == "OtherDeduction")).Select(d => d.ItemName).Distinct().OrderBy(n => n);
+        var deductionNames = entries1.Concat(entries2).SelectMany(e => e.Details.Where(d => d.Category == "Deduction" || d.Category == "OtherDeduction")).Select(d => d.ItemName).Distinct().OrderBy(n => n);
 
-        foreach (var name in distinctDetails)
+        foreach (var name in deductionNames)
         {
             // Sums every matching line across all employees in the period; names are compared
             // case-sensitively, so "Sacco" and "SACCO" become separate rows.
