@@ -104,12 +104,10 @@ public partial class ReportService : IReportService
         }
         headerLine.Append($"{"Net Pay",16}");
 
-        var deptHeaderLine = new StringBuilder();
         // The rule width is at least 145 characters and grows with the header, so extra deduction
         // columns stay underlined; the fixed columns alone take 129 characters plus 13 per
         // deduction name.
-        deptHeaderLine.Append(new string('=', Math.Max(headerLine.Length, 145)));
-        sb.AppendLine(deptHeaderLine.ToString());
+        sb.AppendLine(new string('=', Math.Max(headerLine.Length, 145)));
         sb.AppendLine(headerLine.ToString());
         sb.AppendLine(new string('-', Math.Max(headerLine.Length, 145)));
 
