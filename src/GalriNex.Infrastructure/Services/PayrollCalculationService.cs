@@ -332,7 +332,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         var scheduledDaysInEmployeeWindow = CountScheduledDays(effectiveStart, effectiveEnd, daysPerWeek);
 
         // Share of the period's scheduled days that falls within the employee's window
-        var dailyScheduledRate = scheduledDaysInPeriod > 0
+        var windowShare = scheduledDaysInPeriod > 0
             ? scheduledDaysInEmployeeWindow / scheduledDaysInPeriod
             : 1.0m;
 
@@ -431,7 +431,7 @@ public class PayrollCalculationService : IPayrollCalculationService
             default:
                 // Salaried pay is the frequency share of BasicSalary times the window share.
                 // Unpaid leave is taken off separately as AbsenceDeduction, not here.
-                rawBasicSalary = employee.BasicSalary * proRateFactor * dailyScheduledRate;
+                rawBasicSalary = employee.BasicSalary * proRateFactor * windowShare;
                 break;
         }
 
@@ -456,10 +456,10 @@ public class PayrollCalculationService : IPayrollCalculationService
         entry.BasicSalary   = Math.Round(rawBasicSalary, 2);
 
         // ---- Per-employee recurring allowances ----
-        entry.HousingAllowance   = Math.Round(employee.HousingAllowance.GetValueOrDefault() * proRateFactor * dailyScheduledRate, 2);
-        entry.TransportAllowance = Math.Round(employee.TransportAllowance.GetValueOrDefault() * proRateFactor * dailyScheduledRate, 2);
-        entry.MedicalAllowance   = Math.Round(employee.MedicalAllowance.GetValueOrDefault() * proRateFactor * dailyScheduledRate, 2);
-        entry.OtherAllowances    = Math.Round(employee.OtherAllowances.GetValueOrDefault() * proRateFactor * dailyScheduledRate, 2);
+        entry.HousingAllowance   = Math.Round(employee.HousingAllowance.GetValueOrDefault() * proRateFactor * windowShare, 2);
+        entry.TransportAllowance = Math.Round(employee.TransportAllowance.GetValueOrDefault() * proRateFactor * windowShare, 2);
+        entry.MedicalAllowance   = Math.Round(employee.MedicalAllowance.GetValueOrDefault() * proRateFactor * windowShare, 2);
+        entry.OtherAllowances    = Math.Round(employee.OtherAllowances.GetValueOrDefault() * proRateFactor * windowShare, 2);
 
         decimal otherAllowancesExtra = 0;
         // Recurring allowances are added into OtherAllowances after the employee's own
@@ -471,7 +471,7 @@ public class PayrollCalculationService : IPayrollCalculationService
                 continue; // Leave allowance is handled separately below
             }
 
-            var amt = Math.Round(allowance.Amount * proRateFactor * dailyScheduledRate, 2);
+            var amt = Math.Round(allowance.Amount * proRateFactor * windowShare, 2);
             otherAllowancesExtra += amt;
         }
         entry.OtherAllowances += otherAllowancesExtra;
@@ -560,7 +560,7 @@ public class PayrollCalculationService : IPayrollCalculationService
                 {
                     var approvedLeaveScheduledDaysInPeriod = 21m;
                     var flatLeaveAmount = leaveAllowFlat.Amount;
-                    var totalApprovedLeaveAllowanceAmount = Math.Round(flatLeaveAmount * approvedLeaveDaysInPeriod / approvedLeaveScheduledDaysInPeriod * proRateFactor * dailyScheduledRate, 2);
+                    var totalApprovedLeaveAllowanceAmount = Math.Round(flatLeaveAmount * approvedLeaveDaysInPeriod / approvedLeaveScheduledDaysInPeriod * proRateFactor * windowShare, 2);
                     
                     var pastPaid = _context.PayrollEntries
                         .Where(pe => pe.EmployeeId == employee.Id &&
@@ -573,7 +573,7 @@ public class PayrollCalculationService : IPayrollCalculationService
                         
                     // Unlike the auto-calculated amount, the flat amount is also scaled by the
                     // window share.
-                    var fullLeaveAmountInPeriod = Math.Round(flatLeaveAmount * proRateFactor * dailyScheduledRate, 2);
+                    var fullLeaveAmountInPeriod = Math.Round(flatLeaveAmount * proRateFactor * windowShare, 2);
                     calculatedLeaveAllowance = Math.Min(
                         totalApprovedLeaveAllowanceAmount,
                         Math.Max(0, fullLeaveAmountInPeriod - pastPaid));
@@ -602,17 +602,17 @@ public class PayrollCalculationService : IPayrollCalculationService
 
         // ---- Statutory deductions ----
         var annualizeMultiplier = GetAnnualizeMultiplier(employee.PayFrequency);
-        // Despite its name, this is a monthly-equivalent amount. Weekly gross of 10000 becomes
+        // Gross pay as a monthly-equivalent amount. Weekly gross of 10000 becomes
         // 10000 * 52 / 12 = 43333.33. The limits, caps and tax bands are all applied to this
         // monthly figure.
-        var annualized = employee.PayFrequency == PayFrequency.Monthly
+        var monthlyEquivalentGross = employee.PayFrequency == PayFrequency.Monthly
             ? entry.GrossPay
             : entry.GrossPay * annualizeMultiplier / 12;
 
-        entry.NSSFTierI = Math.Min(annualized, _nssfTierILimit) * _nssfEmployeeRate;
-        if (annualized > _nssfTierILimit)
+        entry.NSSFTierI = Math.Min(monthlyEquivalentGross, _nssfTierILimit) * _nssfEmployeeRate;
+        if (monthlyEquivalentGross > _nssfTierILimit)
         {
-            var tier2 = Math.Min(annualized, _nssfTierIILimit) - _nssfTierILimit;
+            var tier2 = Math.Min(monthlyEquivalentGross, _nssfTierIILimit) - _nssfTierILimit;
             entry.NSSFTierII = tier2 * _nssfEmployeeRate;
         }
         var nssf = Math.Round(entry.NSSFTierI + entry.NSSFTierII, 2);
@@ -631,13 +631,13 @@ public class PayrollCalculationService : IPayrollCalculationService
         if (pensionDeduction != null)
         {
             calculatedPension = pensionDeduction.IsPercentage
-                ? annualized * pensionDeduction.Amount / 100m
+                ? monthlyEquivalentGross * pensionDeduction.Amount / 100m
                 : pensionDeduction.Amount;
         }
         entry.PensionContribution = Math.Round(Math.Min(calculatedPension, _maxPensionContribution) * proRateFactor, 2);
 
-        entry.SHIF = Math.Round(CalculateSHIF(annualized) * proRateFactor, 2);
-        entry.HousingLevy = Math.Round(CalculateHousingLevy(annualized) * proRateFactor, 2);
+        entry.SHIF = Math.Round(CalculateSHIF(monthlyEquivalentGross) * proRateFactor, 2);
+        entry.HousingLevy = Math.Round(CalculateHousingLevy(monthlyEquivalentGross) * proRateFactor, 2);
 
         decimal customPreTaxDeductions = 0;
         decimal customPostTaxDeductions = 0;
@@ -652,12 +652,12 @@ public class PayrollCalculationService : IPayrollCalculationService
             {
                 if (rate.EmployeeRate != 0)
                 {
-                    employeeAmount = annualized * rate.EmployeeRate / 100m;
+                    employeeAmount = monthlyEquivalentGross * rate.EmployeeRate / 100m;
                 }
                 
                 if (rate.EmployerRate != 0)
                 {
-                    employerAmount = annualized * rate.EmployerRate / 100m;
+                    employerAmount = monthlyEquivalentGross * rate.EmployerRate / 100m;
                 }
             }
             else // Fixed amount
@@ -716,7 +716,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         }
 
         // ---- Taxable Income and PAYE ----
-        var taxableIncome = annualized - nssf - CalculateSHIF(annualized) - CalculateHousingLevy(annualized) - Math.Min(calculatedPension, _maxPensionContribution) - (proRateFactor > 0 ? customPreTaxDeductions / proRateFactor : 0);
+        var taxableIncome = monthlyEquivalentGross - nssf - CalculateSHIF(monthlyEquivalentGross) - CalculateHousingLevy(monthlyEquivalentGross) - Math.Min(calculatedPension, _maxPensionContribution) - (proRateFactor > 0 ? customPreTaxDeductions / proRateFactor : 0);
         if (taxableIncome < 0) taxableIncome = 0;
 
         var isResident = employee.TaxResidency == TaxResidency.Resident;
@@ -740,10 +740,10 @@ public class PayrollCalculationService : IPayrollCalculationService
         // Reliefs go only to residents. Each one is a monthly amount scaled to the period.
         entry.PersonalRelief = isResident ? Math.Round(_monthlyPersonalRelief * proRateFactor, 2) : 0;
 
-        var insuranceRelief = CalculateInsuranceRelief(CalculateSHIF(annualized));
+        var insuranceRelief = CalculateInsuranceRelief(CalculateSHIF(monthlyEquivalentGross));
         entry.InsuranceRelief = isResident ? Math.Round(insuranceRelief * proRateFactor, 2) : 0;
 
-        var ahlRelief = CalculateAHLRelief(CalculateHousingLevy(annualized));
+        var ahlRelief = CalculateAHLRelief(CalculateHousingLevy(monthlyEquivalentGross));
         entry.AHLRelief = isResident ? Math.Round(ahlRelief * proRateFactor, 2) : 0;
 
         entry.DisabilityExemption = hasDisability ? Math.Round(disabilityExemptionAmount * proRateFactor, 2) : 0;
@@ -812,9 +812,9 @@ public class PayrollCalculationService : IPayrollCalculationService
         entry.NetPay = Math.Round(entry.GrossPay - entry.TotalDeductions, 2);
 
         // Employer contributions
-        entry.EmployerNSSF = Math.Round(CalculateNSSFEmployer(annualized) * proRateFactor, 2);
-        entry.EmployerSHIF = Math.Round(CalculateSHIF(annualized) * proRateFactor, 2);
-        entry.EmployerHousingLevy = Math.Round(CalculateHousingLevyEmployer(annualized) * proRateFactor, 2);
+        entry.EmployerNSSF = Math.Round(CalculateNSSFEmployer(monthlyEquivalentGross) * proRateFactor, 2);
+        entry.EmployerSHIF = Math.Round(CalculateSHIF(monthlyEquivalentGross) * proRateFactor, 2);
+        entry.EmployerHousingLevy = Math.Round(CalculateHousingLevyEmployer(monthlyEquivalentGross) * proRateFactor, 2);
 
         // ---- Populate Details for the fixed deductions ----
         var fixedDetails = new (string ItemName, decimal Amount)[]
