@@ -123,11 +123,10 @@ public class PayrollCalculationService : IPayrollCalculationService
 
         try
         {
-            var customRates = await _context.CustomStatutoryRates
+            _customStatutoryRates = await _context.CustomStatutoryRates
                 .Where(r => r.IsActive && r.EffectiveFrom <= effectiveDate && (r.EffectiveTo == null || r.EffectiveTo >= effectiveDate))
                 .OrderBy(r => r.Name)
                 .ToListAsync();
-            _customStatutoryRates = customRates;
         }
         catch (Exception ex)
         {
@@ -323,7 +322,7 @@ public class PayrollCalculationService : IPayrollCalculationService
         // use their own DefaultDaysPerWeek.
         var daysPerWeek = isDailyOrHourly
             ? (employee.DefaultDaysPerWeek)
-            : (decimal?)companyWorkDaysPerWeek;
+            : companyWorkDaysPerWeek;
         // More than 5 days per week includes Saturday, more than 6 also Sunday
         var includeSaturday = daysPerWeek.HasValue && daysPerWeek!.Value > 5m;
         var includeSunday = daysPerWeek.HasValue && daysPerWeek!.Value > 6m;
@@ -471,8 +470,7 @@ public class PayrollCalculationService : IPayrollCalculationService
                 continue; // Leave allowance is handled separately below
             }
 
-            var amt = Math.Round(allowance.Amount * proRateFactor * windowShare, 2);
-            otherAllowancesExtra += amt;
+            otherAllowancesExtra += Math.Round(allowance.Amount * proRateFactor * windowShare, 2);
         }
         entry.OtherAllowances += otherAllowancesExtra;
 
@@ -583,15 +581,13 @@ public class PayrollCalculationService : IPayrollCalculationService
         entry.LeaveAllowance = calculatedLeaveAllowance;
 
         // Overtime, bonuses, commission for this period (not yet processed)
-        var overtimeAmount = employee.OvertimeRecords
+        entry.OvertimePay = employee.OvertimeRecords
             .Where(o => o.IsActive && !o.IsProcessed && o.PayrollPeriodId == period.Id)
             .Sum(o => o.Amount);
-        entry.OvertimePay = overtimeAmount;
 
-        var bonusAmount = employee.BonusRecords
+        entry.BonusPay = employee.BonusRecords
             .Where(b => b.IsActive && !b.IsProcessed && b.PayrollPeriodId == period.Id)
             .Sum(b => b.Amount);
-        entry.BonusPay = bonusAmount;
 
         // Overtime and bonus are added to gross but are not allowances.
         entry.TotalAllowances = entry.HousingAllowance + entry.TransportAllowance +
