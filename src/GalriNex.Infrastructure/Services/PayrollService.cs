@@ -230,7 +230,7 @@ public class PayrollService : IPayrollService
                 // rather than as zero hours worked.
                 hoursWorked = attendance.HoursWorked > 0
                     ? attendance.HoursWorked
-                    : (decimal?)null;
+                    : null;
             }
 
             var entry = _calculationService.CalculatePayrollForEmployee(
@@ -565,11 +565,11 @@ public class PayrollService : IPayrollService
             throw new InvalidOperationException($"Cannot run year-end processing for {year}. The year has not yet ended.");
 
         // All December payroll must be processed before year-end
-        var decemberPeriods = await _context.PayrollPeriods
+        var monthlyPeriods = await _context.PayrollPeriods
             .Where(p => p.CompanyId == companyId && p.Year == year && p.PayFrequency == PayFrequency.Monthly)
             .ToListAsync();
 
-        var processedMonths = decemberPeriods
+        var processedMonths = monthlyPeriods
             .Where(p => p.Status >= PayrollStatus.Processed)
             .Select(p => p.Month)
             .Distinct()
