@@ -326,10 +326,10 @@ namespace GalriNex.Infrastructure.Services
                             || leave.Status == LeaveStatus.ApprovedManual;
 
             // Suspension and Absence records carry no balance.
-            var isAbsence = leave.LeaveType == LeaveType.Suspension || leave.LeaveType == LeaveType.Absence;
+            var isSuspensionOrAbsence = leave.LeaveType == LeaveType.Suspension || leave.LeaveType == LeaveType.Absence;
 
             // Approved leave that has fully passed cannot be cancelled.
-            if (wasApproved && !isAbsence)
+            if (wasApproved && !isSuspensionOrAbsence)
             {
                 // The check is only for leave that ended before today. Leave that ends today can
                 // still be cancelled and restores its remaining days.
@@ -342,7 +342,7 @@ namespace GalriNex.Infrastructure.Services
                 }
             }
 
-            if (wasApproved && !isAbsence)
+            if (wasApproved && !isSuspensionOrAbsence)
             {
                 // Calculate how many days are being restored
                 int daysToRestore;
