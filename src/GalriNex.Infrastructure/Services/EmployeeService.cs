@@ -113,7 +113,7 @@ public class EmployeeService : IEmployeeService
         
         // Staff who joined by the period end are included, plus anyone still Active or terminated
         // on or after the period start, so leavers are paid for their final part-period.
-        var employees = await _context.Employees
+        return await _context.Employees
             .Include(e => e.Department)
             .Include(e => e.Designation)
             .Include(e => e.Allowances.Where(a => a.IsActive))
@@ -129,8 +129,6 @@ public class EmployeeService : IEmployeeService
                     (e.DateOfTermination != null && e.DateOfTermination.Value.Date >= periodStart.Date)))
             .OrderBy(e => e.EmployeeNumber)
             .ToListAsync();
-        
-        return employees;
     }
 
     public async Task<IEnumerable<Employee>> SearchEmployeesAsync(int companyId, string searchTerm)
