@@ -43,7 +43,7 @@ namespace GalriNex.Infrastructure.Services
 
         public async Task<IEnumerable<Loan>> GetEmployeeLoansAsync(int employeeId, LoanStatus? status = null)
         {
-            // Rows with IsActive false are hidden here whatever their Status, so Completed loans
+            // Rows with IsActive false are hidden here whatever their Status, so PaidOff loans
             // stay visible but removed ones do not.
             var query = _context.Loans.Where(l => l.EmployeeId == employeeId && l.IsActive);
             

@@ -270,8 +270,8 @@ public class PayrollService : IPayrollService
                     loan.TotalRepaid += instalment;
                     loan.OutstandingBalance -= instalment;
 
-                    // Once a loan is fully repaid it is marked Completed. The reversal paths
-                    // reopen it only while it is Completed and has a balance again.
+                    // Once a loan is fully repaid it is marked PaidOff. The reversal paths
+                    // reopen it only while it is PaidOff and has a balance again.
                     if (loan.OutstandingBalance <= 0)
                     {
                         loan.OutstandingBalance = 0;
@@ -758,7 +758,7 @@ public class PayrollService : IPayrollService
 
     public async Task<IEnumerable<Employee>> GetCasualEmployeesForPeriodAsync(int companyId, DateTime periodStart, DateTime periodEnd, PayFrequency payFrequency)
     {
-        // Get all Hourly and NDailyPaid employees matching the selected group
+        // Get all Hourly and Daily employees matching the selected group
         // For each employee: include if they joined on/before the period end
         //   AND they are still active OR were terminated within/after the period start
         return await _context.Employees
