@@ -132,7 +132,7 @@ namespace GalriNex.Infrastructure.Services
 
             if (leave.LeaveType == LeaveType.Absence)
             {
-                // Absences are retrospective ? must have already ended (or be ongoing/ended)
+                // Absences are retrospective — must have already ended (or be ongoing/ended)
                 if (leave.EndDate.Date > today)
                     throw new InvalidOperationException(
                         "Absence end date cannot be in the future. " +
@@ -158,7 +158,7 @@ namespace GalriNex.Infrastructure.Services
             }
             else if (leave.LeaveType != LeaveType.Unpaid)
             {
-                // All other types ? no past, no years > next year
+                // All other types — no past, no years > next year
                 if (leave.StartDate.Date < today)
                     throw new InvalidOperationException(
                         $"Leave start date cannot be in the past. " +
@@ -309,7 +309,7 @@ namespace GalriNex.Infrastructure.Services
         }
 
         // ============================================================
-        // CANCEL LEAVE ? with completed-leave protection
+        // CANCEL LEAVE — with completed-leave protection
         // ============================================================
         public async Task<LeaveRecord> CancelLeaveAsync(int leaveId, string cancelledBy, string reason)
         {
@@ -350,13 +350,13 @@ namespace GalriNex.Infrastructure.Services
                 // yesterday and zero days count as passed, so the full total is restored.
                 if (leave.StartDate.Date > today)
                 {
-                    // Leave is entirely in the future ? restore the full balance
+                    // Leave is entirely in the future — restore the full balance
                     daysToRestore = leave.TotalDays;
                 }
                 else
                 {
-                    // Leave is in progress ? only count days that remain from today onward.
-                    // e.g. leave Mon?Fri, today is Wed ? restore Wed+Thu+Fri (3 days)
+                    // Leave is in progress — only count days that remain from today onward.
+                    // e.g. leave Mon–Fri, today is Wed — restore Wed+Thu+Fri (3 days)
                     var employee = await _context.Employees
                         .Include(e => e.Company)
                         .FirstOrDefaultAsync(e => e.Id == leave.EmployeeId);
@@ -426,7 +426,7 @@ namespace GalriNex.Infrastructure.Services
         }
 
         // ============================================================
-        // CORRECT LEAVE RECORD ? date change with full balance adjustment
+        // CORRECT LEAVE RECORD — date change with full balance adjustment
         // ============================================================
         public async Task<LeaveRecord> CorrectLeaveRecordAsync(
             int leaveRecordId,
