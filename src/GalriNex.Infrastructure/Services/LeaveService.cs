@@ -101,9 +101,7 @@ namespace GalriNex.Infrastructure.Services
 
         public async Task<LeaveRecord> ApplyLeaveAsync(LeaveRecord leave)
         {
-            // Leave that spans New Year also takes the holidays of the end year.
-            var holidaysEnum = (await GetPublicHolidaysAsync(leave.StartDate.Year))
-                .Concat(leave.EndDate.Year != leave.StartDate.Year ? await GetPublicHolidaysAsync(leave.EndDate.Year) : []);
+            var holidaysEnum = await GetPublicHolidaysAsync(leave.StartDate, leave.EndDate);
             var holidays = holidaysEnum.Select(h => h.Date).ToList();
             var holidaySet = new HashSet<DateTime>(holidays.Select(d => d.Date));
 
@@ -202,15 +200,7 @@ namespace GalriNex.Infrastructure.Services
             if (leave.LeaveType != LeaveType.Suspension && leave.LeaveType != LeaveType.Absence && leave.LeaveType != LeaveType.Unpaid)
             {
                 var balance = await GetOrCreateLeaveBalance(leave.EmployeeId, leave.StartDate.Year);
-                var remaining = leave.LeaveType switch
-                {
-                    LeaveType.Annual => balance.AnnualBalance,
-                    LeaveType.Sick => balance.SickBalance,
-                    LeaveType.Maternity => balance.MaternityBalance,
-                    LeaveType.Paternity => balance.PaternityBalance,
-                    LeaveType.Compassionate => balance.CompassionateBalance,
-                    _ => -1
-                };
+                var remaining = RemainingDays(balance, leave.LeaveType) ?? -1;
 
                 var leaveTypeName = leave.LeaveType switch
                 {
@@ -243,15 +233,7 @@ namespace GalriNex.Infrastructure.Services
             if (leave.Status != LeaveStatus.Pending)
                 throw new InvalidOperationException("Only pending leave can be approved.");
             var balance = await GetOrCreateLeaveBalance(leave.EmployeeId, leave.StartDate.Year);
-            var remaining = leave.LeaveType switch
-            {
-                LeaveType.Annual => balance.AnnualBalance,
-                LeaveType.Sick => balance.SickBalance,
-                LeaveType.Maternity => balance.MaternityBalance,
-                LeaveType.Paternity => balance.PaternityBalance,
-                LeaveType.Compassionate => balance.CompassionateBalance,
-                _ => leave.TotalDays
-            };
+            var remaining = RemainingDays(balance, leave.LeaveType) ?? leave.TotalDays;
             if (leave.TotalDays > remaining)
                 throw new InvalidOperationException(
                     $"Insufficient {leave.LeaveType} leave balance. " +
@@ -361,8 +343,7 @@ namespace GalriNex.Infrastructure.Services
                         .Include(e => e.Company)
                         .FirstOrDefaultAsync(e => e.Id == leave.EmployeeId);
                     var workDaysPerWeek = employee?.Company?.WorkDaysPerWeek ?? 5m;
-                    var holidayDates = (await GetPublicHolidaysAsync(leave.StartDate.Year))
-                        .Concat(leave.EndDate.Year != leave.StartDate.Year ? await GetPublicHolidaysAsync(leave.EndDate.Year) : []).Select(h => h.Date);
+                    var holidayDates = (await GetPublicHolidaysAsync(leave.StartDate, leave.EndDate)).Select(h => h.Date);
                     // Today counts as not yet taken, so cancelling mid-leave gives back today as
                     // well as every later day of the leave.
                     var lastDayTaken = today.AddDays(-1);
@@ -455,8 +436,7 @@ namespace GalriNex.Infrastructure.Services
 
             // Recalculate total days for the new date range
             var originalDays = leave.TotalDays;
-            var holidaysEnum = (await GetPublicHolidaysAsync(newStartDate.Year))
-                .Concat(newEndDate.Year != newStartDate.Year ? await GetPublicHolidaysAsync(newEndDate.Year) : []);
+            var holidaysEnum = await GetPublicHolidaysAsync(newStartDate, newEndDate);
             var holidays = holidaysEnum.Select(h => h.Date).ToList();
             var workDaysPerWeek = leave.Employee?.Company?.WorkDaysPerWeek ?? 5m;
 
@@ -556,6 +536,28 @@ namespace GalriNex.Infrastructure.Services
         {
             await GetOrCreateLeaveBalance(employeeId, year);
         }
+
+        /// <summary>
+        /// The holidays of the start year, and for leave that spans New Year those of the end year too.
+        /// </summary>
+        private async Task<IEnumerable<PublicHoliday>> GetPublicHolidaysAsync(DateTime startDate, DateTime endDate)
+        {
+            var holidays = await GetPublicHolidaysAsync(startDate.Year);
+            return endDate.Year != startDate.Year ? holidays.Concat(await GetPublicHolidaysAsync(endDate.Year)) : holidays;
+        }
+
+        /// <summary>
+        /// The days left of the balance that a leave type draws on, or null for a type with no balance.
+        /// </summary>
+        private static decimal? RemainingDays(LeaveBalance balance, LeaveType leaveType) => leaveType switch
+        {
+            LeaveType.Annual => balance.AnnualBalance,
+            LeaveType.Sick => balance.SickBalance,
+            LeaveType.Maternity => balance.MaternityBalance,
+            LeaveType.Paternity => balance.PaternityBalance,
+            LeaveType.Compassionate => balance.CompassionateBalance,
+            _ => null
+        };
 
         private async Task<LeaveBalance> GetOrCreateLeaveBalance(int employeeId, int year)
         {
