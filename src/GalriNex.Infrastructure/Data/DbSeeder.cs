@@ -497,13 +497,16 @@ public static class DbSeeder
         }
     }
 
+    /// <summary>Both HashPassword and VerifyPassword derive with this count.</summary>
+    private const int Pbkdf2Iterations = 100_000;
+
     /// <summary>
     /// PBKDF2 with a random salt, stored as "salt:hash" in Base64.
     /// </summary>
     public static string HashPassword(string password)
     {
         var salt = RandomNumberGenerator.GetBytes(16);
-        var bytes = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+        var bytes = Rfc2898DeriveBytes.Pbkdf2(password, salt, Pbkdf2Iterations, HashAlgorithmName.SHA256, 32);
         return $"{Convert.ToBase64String(salt)}:{Convert.ToBase64String(bytes)}";
     }
 
@@ -517,7 +520,7 @@ public static class DbSeeder
             return Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(password))) == hash;
         var expected = Convert.FromBase64String(parts[1]);
         return CryptographicOperations.FixedTimeEquals(expected,
-            Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[0]), 100_000, HashAlgorithmName.SHA256, expected.Length));
+            Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(parts[0]), Pbkdf2Iterations, HashAlgorithmName.SHA256, expected.Length));
     }
 
     /// <summary>
