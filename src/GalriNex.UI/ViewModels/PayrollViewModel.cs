@@ -470,11 +470,12 @@ public partial class PayrollViewModel : ObservableObject
         try
         {
             IsLoading = true;
+            // Rows where both days and hours are 0 are skipped unless a record was saved
+            // earlier, so a row corrected to zero overwrites that record.
+            static bool IsSaved(AttendanceRow r) => r.DaysWorked > 0 || r.HoursWorked > 0 || r.HasSavedRecord;
             foreach (var row in AttendanceRows)
             {
-                // Rows where both days and hours are 0 are skipped unless a record was saved
-                // earlier, so a row corrected to zero overwrites that record.
-                if (row.DaysWorked > 0 || row.HoursWorked > 0 || row.HasSavedRecord)
+                if (IsSaved(row))
                 {
                     await _payrollService.SaveAttendanceRecordAsync(new AttendanceRecord
                     {
@@ -487,9 +488,7 @@ public partial class PayrollViewModel : ObservableObject
                 }
             }
             IsEditingAttendance = false;
-            // This count matches the skip rule above: only rows with days or hours above zero, or
-            // with an earlier record, are counted as saved.
-            SetStatus($"Attendance saved for {AttendanceRows.Count(r => r.DaysWorked > 0 || r.HoursWorked > 0 || r.HasSavedRecord)} employee(s).");
+            SetStatus($"Attendance saved for {AttendanceRows.Count(IsSaved)} employee(s).");
         }
         catch (Exception ex)
         {
